@@ -1,0 +1,43 @@
+using System.Net;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace RenameAndReorder.Core;
+
+public sealed record OpenRouterDecisionOptions
+{
+    public SmartSyncAlignmentMode AlignmentMode { get; init; }
+    public int MaximumCalls { get; init; } = 512;
+    public decimal MaximumCostUsd { get; init; } = 0.50m;
+    public int MaximumRetries { get; init; } = 2;
+    public TimeSpan RequestTimeout { get; init; } = TimeSpan.FromSeconds(60);
+    public TimeSpan RetryDelay { get; init; } = TimeSpan.FromSeconds(1);
+    public int MaximumImageBytes { get; init; } = 2 * 1024 * 1024;
+}
+
+public sealed record OpenRouterConnectionStatus(
+    string Model,
+    int ContextLength,
+    decimal InputPricePerMillionTokens,
+    decimal? KeyLimitRemainingUsd);
+
+public sealed record OpenRouterDecisionUsage(
+    int InputTokens,
+    int OutputTokens,
+    decimal CostUsd,
+    bool CostIsEstimated);
+
+public sealed record OpenRouterDecisionResult(
+    SmartSyncJudgment Judgment,
+    OpenRouterDecisionUsage Usage);
+
+public sealed class OpenRouterApiException : Exception
+{
+    public OpenRouterApiException(string message, HttpStatusCode? statusCode = null)
+        : base(message)
+    {
+        StatusCode = statusCode;
+    }
+
+    public HttpStatusCode? StatusCode { get; }
+}

@@ -1,0 +1,6 @@
+using System.Security.Cryptography;
+
+namespace RenameAndReorder.Core;
+
+public enum SmartSyncStatus { Reference, Estimated, Suggestion, Disconnected, Ambiguous }
+public enum SmartSyncConfidence { None, Low, Moderate, High }

@@ -1,0 +1,8 @@
+namespace RenameAndReorder
+{
+    public struct NativePoint
+    {
+        public int X;
+        public int Y;
+    }
+}

@@ -1,0 +1,21 @@
+using System.Buffers.Binary;
+using System.Collections.Concurrent;
+using Microsoft.ML.OnnxRuntime;
+using Microsoft.ML.OnnxRuntime.Tensors;
+using RenameAndReorder.Core;
+
+namespace RenameAndReorder;
+
+public sealed record LocalVisualPairSearchOptions
+{
+    public int NeighborsPerPhoto { get; init; } = 10;
+    public int CandidatesPerCameraPair { get; init; } = 200;
+    public double MinimumVisualSimilarity { get; init; } = 0.70;
+}
+
+public sealed record LocalVisualPairSearchResult(
+    IReadOnlyList<SmartSyncCandidate> Candidates,
+    string DeviceLabel,
+    bool GpuVerified,
+    int ImagesCompared,
+    long Comparisons);
