@@ -102,7 +102,7 @@ public sealed record MetadataEdit(string Key, EditMode Mode, string Value)
         {
             var label = FieldCatalog.Find(Key)?.Label ?? Key;
             if (Mode == EditMode.Remove) return label + " · Remove this field";
-            if (Mode is EditMode.AppendList or EditMode.RemoveListValue)
+            if (Mode is EditMode.AppendList or EditMode.RemoveListItems)
                 return $"{label} · {(Mode == EditMode.AppendList ? "Add list entries" : "Remove matching list entries")}: {string.Join("; ",GetListValues())}";
             if (Mode == EditMode.ShiftTime && decimal.TryParse(Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds))
             {
@@ -118,9 +118,9 @@ public sealed record MetadataEdit(string Key, EditMode Mode, string Value)
     {
         if (string.IsNullOrWhiteSpace(Key) || Value is null || !Enum.IsDefined(Mode)) throw new ArgumentException("The metadata operation is invalid.");
         var field = FieldCatalog.Find(Key) ?? throw new ArgumentException(Key + " is read-only or unsupported.");
-        if (Mode is EditMode.AppendList or EditMode.RemoveListValue && !field.IsList) throw new ArgumentException("Choose a list field, such as keywords, for this operation.");
-        if (ListValues!=null&&(!field.IsList||Mode is not (EditMode.Set or EditMode.AppendList or EditMode.RemoveListValue)))throw new ArgumentException("Explicit entries are only supported for list operations.");
-        if(field.IsList&&Mode is EditMode.Set or EditMode.AppendList or EditMode.RemoveListValue){var entries=GetListValues();if(entries.Count==0||entries.Any(v=>string.IsNullOrEmpty(v)||v.Contains('\0')))throw new ArgumentException("Enter at least one list entry. Entries cannot contain null characters.");}
+        if (Mode is EditMode.AppendList or EditMode.RemoveListItems && !field.IsList) throw new ArgumentException("Choose a list field, such as keywords, for this operation.");
+        if (ListValues!=null&&(!field.IsList||Mode is not (EditMode.Set or EditMode.AppendList or EditMode.RemoveListItems)))throw new ArgumentException("Explicit entries are only supported for list operations.");
+        if(field.IsList&&Mode is EditMode.Set or EditMode.AppendList or EditMode.RemoveListItems){var entries=GetListValues();if(entries.Count==0||entries.Any(v=>string.IsNullOrEmpty(v)||v.Contains('\0')))throw new ArgumentException("Enter at least one list entry. Entries cannot contain null characters.");}
         if (Mode == EditMode.ShiftTime && !(field.IsTime && decimal.TryParse(Value, NumberStyles.Float, CultureInfo.InvariantCulture, out _))) throw new ArgumentException("Choose a time field and enter a signed number of seconds.");
         if (Mode == EditMode.ShiftNumber && !(field.IsNumeric && decimal.TryParse(Value, NumberStyles.Float, CultureInfo.InvariantCulture, out _))) throw new ArgumentException("Choose a numeric field and enter a signed amount.");
         if (Mode == EditMode.Set && Value.Length == 0 && ListValues==null) throw new ArgumentException("Enter a value, or use Remove to delete this field.");

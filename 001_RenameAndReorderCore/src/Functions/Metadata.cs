@@ -114,7 +114,7 @@ public sealed record GeoPosition(double Latitude, double Longitude, double? Alti
 public sealed record TrackPoint(DateTimeOffset Time, GeoPosition Position, int Segment);
 
 /// <summary>A photo the geotag pass matched to a position, with a note about the match.</summary>
-public sealed record LocationMatch(string Path, GeoPosition Position, string Note);
+public sealed record LocationMatch(string Path, GeoPosition? Position, string Note);
 
 /// <summary>The per-file edit plans for writing geotags, plus the match details for display.</summary>
 public sealed record LocationPlan(IReadOnlyList<FileEditPlan> Files, IReadOnlyList<LocationMatch> Matches);

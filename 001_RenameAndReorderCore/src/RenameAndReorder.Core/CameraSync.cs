@@ -115,3 +115,10 @@ public static class CameraSyncPlanner
         return value;
     }
 }
+
+/// <summary>Two photos of one camera group taken at matching moments; the second is needed only for drift.</summary>
+public sealed record CameraCalibration(string CameraId, PhotoAsset First, PhotoAsset? Second = null);
+
+public sealed record SyncCorrection(string CameraId, int ChangedFiles, double OffsetSeconds, double? DriftPpm, double MinimumShiftSeconds, double MaximumShiftSeconds);
+
+public sealed record SyncPlan(IReadOnlyList<FileEditPlan> Files, IReadOnlyList<SyncCorrection> Corrections, int Skipped, IReadOnlyList<string> Warnings);

@@ -26,7 +26,7 @@ public static class CommonMetadata
     {
         if (values.Count == 0) throw new ArgumentException("Enable at least one field to update.");
         if (values.Keys.Any(key => Fields.All(f => f.Id != key))) throw new ArgumentException("Unknown common metadata field.");
-        if (keywordMode is not (EditMode.Set or EditMode.Append or EditMode.Remove))
+        if (keywordMode is not (EditMode.Set or EditMode.AppendList or EditMode.RemoveListItems))
             throw new ArgumentException("Choose replace, add, or remove keywords.");
         if (values.TryGetValue("rating", out var rating) && rating.Length > 0 &&
             (!int.TryParse(rating, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int number) || number is < -1 or > 5))
@@ -46,7 +46,7 @@ public static class CommonMetadata
                     MetadataEdit edit;
                     if (value.Length == 0)
                     {
-                        if (mode is EditMode.Append or EditMode.Remove) continue; // nothing specific to add or remove
+                        if (mode is EditMode.AppendList or EditMode.RemoveListItems) continue; // nothing specific to add or remove
                         edit = new MetadataEdit(key, EditMode.Remove, "");
                     }
                     else if (fieldInfo.IsList)

@@ -142,8 +142,8 @@ public static class ProFeaturePolicy
         return feature switch
         {
             PhotoAppFeature.AiCameraMatching => true,
-            PhotoAppFeature.ManualBatchEditing or PhotoAppFeature.OfflineGpxMatching or PhotoAppFeature.TimeCorrection or
-            PhotoAppFeature.FilenameMetadata or PhotoAppFeature.ContactSheets => false,
+            PhotoAppFeature.ManualCameraTimes or PhotoAppFeature.RenamePhotos or PhotoAppFeature.PhotoDetails or
+            PhotoAppFeature.OtherPhotoTools or PhotoAppFeature.BackupsAndRestore => false,
             _ => throw new ArgumentOutOfRangeException(nameof(feature), "Classify the feature before authorizing access.")
         };
     }
@@ -158,7 +158,7 @@ public sealed class ProAccessDecision
 public sealed class ProAccessService
 {
     public ProAccessDecision Check(PhotoAppFeature feature) =>
-        new(ProFeaturePolicy.RequiresPro(feature) ? ProAccessState.ProRequired : ProAccessState.FreeFeature);
+        new(ProFeaturePolicy.RequiresPro(feature) ? ProAccessState.PurchasesBeingSetUp : ProAccessState.FreeFeature);
     public void Require(PhotoAppFeature feature)
     {
         if(!Check(feature).CanUse)throw new ProAccessUnavailableException();

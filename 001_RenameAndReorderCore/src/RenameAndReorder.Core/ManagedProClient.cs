@@ -114,6 +114,25 @@ public sealed partial class ManagedProClient
         return url;
     }
 
+    /// <summary>Loads the account and settles the saved web checkout attempt against it.</summary>
+    public async Task<ManagedAccount> RefreshPurchasesAsync(CancellationToken token = default)
+    {
+        var account = await GetAccountAsync(token);
+        var checkout = PendingPurchase;
+        if (checkout is null) { PendingPurchaseStatus = null; PendingPurchaseUrl = null; return account; }
+        if (account.PendingCheckout) { PendingPurchaseStatus = "pending"; return account; }
+        // A Pro purchase is done once the account is Pro; a refill once its open checkout has closed.
+        if (checkout.Refill ? PendingPurchaseStatus == "pending" : account.Pro)
+        {
+            await ((IManagedCheckoutStore)store).ClearAsync(checkout.AccountId, checkout.RequestId, token);
+            PendingPurchase = null;
+            PendingPurchaseStatus = null;
+        }
+        else PendingPurchaseStatus = "not_started";
+        PendingPurchaseUrl = null;
+        return account;
+    }
+
     private async Task<Uri> CheckoutUrlAsync(bool refill, string requestId, CancellationToken token)
     {
         using var result = await SendAsync<JsonDocument>(HttpMethod.Post, "/api/checkout", new { offer = refill ? "refill" : "pro", requestId }, true, token);

@@ -7,6 +7,12 @@ public sealed class ManagedServiceException : Exception
     public string Code { get; }
     public HttpStatusCode? StatusCode { get; }
 
+    public ManagedServiceException(string code, HttpStatusCode? statusCode = null) : base(MessageFor(code))
+    {
+        Code = code;
+        StatusCode = statusCode;
+    }
+
     private static string MessageFor(string code) => code switch
     {
         "sign_in_required" or "device_expired" or "invalid_refresh_token" => "Please sign in again to check your account.",

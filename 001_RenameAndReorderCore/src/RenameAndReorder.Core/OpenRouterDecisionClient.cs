@@ -15,6 +15,17 @@ public sealed record OpenRouterDecisionOptions
     public int MaximumImageBytes { get; init; } = 2 * 1024 * 1024;
 }
 
+public static class OpenRouterDecisionsClient
+{
+    /// <summary>Checks one photo preview before it is sent to the account service: a complete JPEG within the size limit.</summary>
+    public static byte[] PrepareManagedPreview(byte[] preview)
+    {
+        if (preview is null || !ExifToolClient.IsJpeg(preview) || preview.Length > new OpenRouterDecisionOptions().MaximumImageBytes)
+            throw new ArgumentException("Each photo preview must be a JPEG image of at most 2 MB.");
+        return preview;
+    }
+}
+
 public sealed record OpenRouterConnectionStatus(
     string Model,
     int ContextLength,

@@ -12,7 +12,7 @@ namespace RenameAndReorder.Core;
 public sealed record SmartSyncOptions
 {
     public SmartSyncAlignmentMode AlignmentMode { get; init; } =
-        SmartSyncAlignmentMode.Automatic;
+        SmartSyncAlignmentMode.Careful;
 
     public int SamplesPerCamera { get; init; } = 192;
 

@@ -425,7 +425,7 @@ public static class SmartSyncEstimator
         SmartSyncConfidence confidence = best.Evidence.Count >= 3 &&
             best.Evidence.All(e => e.CloseMomentProbability >= .9 && e.AmbiguousProbability <= .1)
             ? SmartSyncConfidence.High
-            : SmartSyncConfidence.Medium;
+            : SmartSyncConfidence.Moderate;
         return new SmartSyncPairEstimate(
             firstId, secondId, SmartSyncStatus.Estimated, best.Correction, null,
             best.Uncertainty, confidence, best.Evidence,

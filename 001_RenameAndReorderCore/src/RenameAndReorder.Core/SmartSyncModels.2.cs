@@ -2,5 +2,5 @@ using System.Security.Cryptography;
 
 namespace RenameAndReorder.Core;
 
-public enum SmartSyncStatus { Reference, Estimated, Suggestion, Disconnected, Ambiguous }
+public enum SmartSyncStatus { Reference, Estimated, Suggestion, Disconnected, Ambiguous, NeedsMoreEvidence }
 public enum SmartSyncConfidence { None, Low, Moderate, High }

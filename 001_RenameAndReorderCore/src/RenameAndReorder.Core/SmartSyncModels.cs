@@ -2,9 +2,9 @@ namespace RenameAndReorder.Core;
 
 public sealed record SmartSyncRunOptions
 {
-    public int MaximumComparisons { get; init; } = SmartSyncRunner.DefaultMaximumComparisons;
-    public int BatchSize { get; init; } = SmartSyncRunner.DefaultBatchSize;
-    public SmartSyncAlignmentMode AlignmentMode { get; init; } = SmartSyncAlignmentMode.CurrentContext;
+    public int MaximumComparisons { get; init; } = SmartSyncAnalysisRunner.DefaultMaximumComparisons;
+    public int BatchSize { get; init; } = SmartSyncAnalysisRunner.DefaultBatchSize;
+    public SmartSyncAlignmentMode AlignmentMode { get; init; } = SmartSyncAlignmentMode.Careful;
 }
 
 public sealed record SmartSyncRunCheck(

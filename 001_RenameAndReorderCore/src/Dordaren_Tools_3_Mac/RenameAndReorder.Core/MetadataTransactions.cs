@@ -410,7 +410,7 @@ public sealed class MetadataTransactions
         List<MetadataEdit> expanded = [];
         foreach (MetadataEdit edit in edits)
         {
-            if (edit.Mode is EditMode.AppendList or EditMode.RemoveListValues)
+            if (edit.Mode is EditMode.AppendList or EditMode.RemoveListItems)
             {
                 List<string> current = [.. MetadataBatchRecipes.ReadList(photo, edit.Key)];
                 IReadOnlyList<string> requested = edit.GetListValues();
@@ -429,11 +429,7 @@ public sealed class MetadataTransactions
                 if (current is null) continue;
                 long ticks = decimal.ToInt64(decimal.Round(
                     decimal.Parse(edit.Value, System.Globalization.CultureInfo.InvariantCulture) * TimeSpan.TicksPerSecond));
-                expanded.Add(new(edit.Key, EditMode.Set, CameraSyncPlanner.ExifDate(current.Value with { Local = current.Value.Local.AddTicks(ticks) })));
-            }
-            else if (edit.Mode is EditMode.Copy or EditMode.Move && string.IsNullOrWhiteSpace(photo.Get(edit.Key)))
-            {
-                continue;
+                expanded.Add(new(edit.Key, EditMode.Set, CameraSyncPlanner.ExifDate(current with { Local = current.Local.AddTicks(ticks) })));
             }
             else expanded.Add(edit);
         }

@@ -22,7 +22,7 @@ public sealed record SmartSyncEstimate(
     IReadOnlyList<SmartSyncEvidence> Evidence,
     string Description)
 {
-    public bool HasSupportedEstimate => Status is SmartSyncStatus.ConsensusOffset or SmartSyncStatus.VisualVerifiedOffset;
+    public bool HasSupportedEstimate => Status is SmartSyncStatus.Estimated;
 }
 
 public sealed record SmartSyncAnalysis(

@@ -6,6 +6,8 @@ namespace RenameAndReorder.Core;
 
 public sealed class SmartSyncAnalysisRunner
 {
+    public const int DefaultMaximumComparisons = 120;
+    public const int DefaultBatchSize = 12;
     private readonly IPhotoDecisionClient decisions;
     private readonly string cacheDirectory;
     private readonly Func<SmartSyncPhoto, CancellationToken, Task<byte[]>> preview;

@@ -34,9 +34,9 @@ public sealed class MetadataReader
                 model.StartsWith(make, StringComparison.OrdinalIgnoreCase) ? model : $"{make} {model}".Trim();
             if (string.IsNullOrWhiteSpace(photo.Camera)) photo.Camera = "Unknown camera";
             photo.Serial = sub?.GetString(ExifDirectoryBase.TagBodySerialNumber)?.Trim() ?? "";
-            AddExif(photo, sub, "capture", ExifDirectoryBase.TagDateTimeOriginal, ExifDirectoryBase.TagSubsecTimeOriginal, ExifDirectoryBase.TagTimeZoneOriginal);
-            AddExif(photo, sub, "digitized", ExifDirectoryBase.TagDateTimeDigitized, ExifDirectoryBase.TagSubsecTimeDigitized, ExifDirectoryBase.TagTimeZoneDigitized);
-            AddExif(photo, ifd0, "modified", ExifDirectoryBase.TagDateTime, ExifDirectoryBase.TagSubsecTime, ExifDirectoryBase.TagTimeZone, sub);
+            AddExif(photo, sub, "capture", ExifDirectoryBase.TagDateTimeOriginal, ExifDirectoryBase.TagSubsecondTimeOriginal, ExifDirectoryBase.TagTimeZoneOriginal);
+            AddExif(photo, sub, "digitized", ExifDirectoryBase.TagDateTimeDigitized, ExifDirectoryBase.TagSubsecondTimeDigitized, ExifDirectoryBase.TagTimeZoneDigitized);
+            AddExif(photo, ifd0, "modified", ExifDirectoryBase.TagDateTime, ExifDirectoryBase.TagSubsecondTime, ExifDirectoryBase.TagTimeZone, sub);
             if (directories.OfType<GpsDirectory>().FirstOrDefault()?.TryGetGpsDate(out var gps) == true)
                 photo.Times["gps"] = new(DateTime.SpecifyKind(gps, DateTimeKind.Unspecified), TimeSpan.Zero);
             foreach (var directory in directories)
