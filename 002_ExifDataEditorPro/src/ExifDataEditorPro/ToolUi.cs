@@ -1,0 +1,34 @@
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+
+namespace RenameAndReorder;
+
+/// <summary>The small building blocks the tool windows share: notes, labels, labelled fields and folded options.</summary>
+public static class ToolUi
+{
+    public static TextBlock Note(string text) => new()
+    {
+        Text = text, Style = (Style)Application.Current.FindResource("Caption"), Margin = new Thickness(0, 4, 0, 8)
+    };
+
+    public static void Label(Panel panel, string text) => panel.Children.Add(new TextBlock
+    {
+        Text = text, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 14, 0, 6)
+    });
+
+    public static TextBox Field(Panel panel, string label, string text)
+    {
+        Label(panel, label);
+        var box = new TextBox { Text = text, Padding = new Thickness(6, 4, 6, 4) };
+        AutomationProperties.SetName(box, label);
+        panel.Children.Add(box);
+        return box;
+    }
+
+    public static Expander MoreOptions(string header, UIElement content) => new()
+    {
+        Header = header, Content = content, Margin = new Thickness(0, 14, 0, 0), IsExpanded = false,
+        HorizontalContentAlignment = HorizontalAlignment.Stretch
+    };
+}
