@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using RenameAndReorder.Core;
@@ -63,6 +64,15 @@ public partial class MetadataEditWindow : Window
             ValueHint.Text = "No matching details. Try another name, or open More details and advanced options.";
         }
     }
+    private void FieldChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (FieldBox.SelectedItem is not MetadataField field) return;
+        FieldInfo.Text = $"{field.Category} · {field.Key}" + (field.IsList ? " · a list of items" : field.IsTime ? " · a date and time" : field.IsNumeric ? " · a number" : "");
+        var allowed = new[] { true, field.IsTime, field.IsNumeric, true, field.IsList, field.IsList };
+        for (var i = 0; i < allowed.Length; i++) ((ComboBoxItem)ModeBox.Items[i]).IsEnabled = allowed[i];
+        if (!allowed[Math.Max(0, ModeBox.SelectedIndex)]) ModeBox.SelectedIndex = 0;
+        UpdateMode();
+    }
     private void ModeChanged(object sender, SelectionChangedEventArgs e)
     {
         if (!ready) return;
@@ -95,7 +105,7 @@ public partial class MetadataEditWindow : Window
             if (FieldBox.SelectedItem is not MetadataField field) throw new ArgumentException("Choose a photo detail to change.");
             var mode = (EditMode)ModeBox.SelectedIndex;
             var value = ValueBox.Text;
-            if (mode == EditMode.AddTime)
+            if (mode == EditMode.ShiftTime)
             {
                 if (!decimal.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var amount) || amount < 0)
                     throw new ArgumentException("Enter a positive amount, then choose Earlier or Later.");
@@ -122,7 +132,7 @@ public partial class MetadataEditWindow : Window
             var fieldDefinition = FieldCatalog.Find(edit.Key);
             var fieldName = fieldDefinition is null ? edit.Key : FriendlyName(fieldDefinition);
             string description;
-            if (edit.Mode == EditMode.AddTime && decimal.TryParse(edit.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var seconds))
+            if (edit.Mode == EditMode.ShiftTime && decimal.TryParse(edit.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var seconds))
             {
                 var amount = Math.Abs(seconds); decimal count; string unit;
                 if (amount != 0 && amount % 86400 == 0) { count = amount / 86400; unit = "days"; }

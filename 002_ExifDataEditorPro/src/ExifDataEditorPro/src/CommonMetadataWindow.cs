@@ -208,7 +208,7 @@ public sealed class CommonMetadataWindow : Window
                 .Select(c => c.Key).ToHashSet();
             var changes = CommonMetadata.Build(targets, values,
                 iptc.IsChecked == true,
-                new[] { EditMode.CommonMetadata, EditMode.AddKeywords, EditMode.RemoveKeywords }[keywordMode.SelectedIndex],
+                new[] { EditMode.Set, EditMode.AppendList, EditMode.RemoveListItems }[keywordMode.SelectedIndex],
                 unchanged);
             review.IsEnabled = false;
             if (await MetadataWorkflowPreview.ShowAsync(this, session, changes,
