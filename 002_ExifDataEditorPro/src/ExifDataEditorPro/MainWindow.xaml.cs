@@ -10,10 +10,13 @@ namespace RenameAndReorder;
 public partial class MainWindow : Window
 {
     private readonly LibrarySession session = ((App)Application.Current).Session;
+    private readonly RenameView rename;
 
     public MainWindow()
     {
+        rename = new RenameView(session);
         InitializeComponent();
+        Page("Rename", rename);
         session.StateChanged += (_, _) => ShowState();
         ShowState();
     }
@@ -53,12 +56,13 @@ public partial class MainWindow : Window
 
     protected override void OnClosing(CancelEventArgs e)
     {
-        if (session.IsBusy)
+        if (rename.IsBusy || session.IsBusy)
         {
             e.Cancel = true;
             StatusText.Text = "Please wait for the current task to finish before closing.";
             return;
         }
+        rename.SaveState();
         base.OnClosing(e);
     }
 }

@@ -44,6 +44,8 @@ public partial class RenameView
         return new Core.SortField(field.Key, label);
     }).ToArray();
 
+    private static readonly Core.NumberStyle[] Styles = [Core.NumberStyle.Suffix, Core.NumberStyle.SequenceOnly, Core.NumberStyle.Custom];
+
     private readonly List<Core.Photo> photos = [];
     private readonly Core.RenameService renamer = new(App.DataDirectory);
     private readonly DispatcherTimer previewTimer = new() { Interval = TimeSpan.FromMilliseconds(160) };
@@ -122,7 +124,7 @@ public partial class RenameView
         return new Core.RenameOptions
         {
             BaseName = BaseNameBox.Text.Trim(),
-            Style = (Core.NumberStyle)Math.Max(0, StyleBox.SelectedIndex),
+            Style = Styles[Math.Max(0, StyleBox.SelectedIndex)],
             Start = start,
             Step = step,
             Digits = digits,
@@ -135,6 +137,45 @@ public partial class RenameView
             NormalizeOffsets = NormalizeBox.IsChecked == true,
             AssumedOffset = timezone
         };
+    }
+
+    private void RefreshPreview()
+    {
+        Core.RenameOptions? options = null;
+        try
+        {
+            options = ReadOptions();
+            plan = Core.RenamePlanner.Build(photos, options);
+        }
+        catch (ArgumentException exception) { plan = new Core.RenamePlan([], [exception.Message]); }
+
+        PreviewGrid.ItemsSource = plan.Rows;
+        TemplatePanel.Visibility = Styles[Math.Max(0, StyleBox.SelectedIndex)] == Core.NumberStyle.Custom ? Visibility.Visible : Visibility.Collapsed;
+        var changes = plan.Rows.Count(r => r.Changes);
+        var missing = plan.Rows.Count(r => r.Missing);
+        var excluded = plan.Rows.Count(r => r.Excluded);
+        CountText.Text = photos.Count == 0 ? "" : $"{FormatCount(photos.Count, "image")} · {changes:N0} to rename";
+        EmptyPanel.Visibility = photos.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+        NumberingSummary.Text = options == null ? "" :
+            $"Numbers start at {options.Start:N0}, count by {options.Step:N0}, and use at least {FormatCount(options.Digits, "digit")}.";
+        var example = plan.Rows.FirstOrDefault(r => !r.Excluded);
+        ExampleText.Text = example == null ? "" : $"Example: {example.OriginalName} → {example.NewName}";
+        SortingSummary.Text = options == null ? "" :
+            $"Order: {(SortBox.SelectedItem as Core.SortField)?.Label ?? "Date taken"}, " +
+            (options.SortKey == "filename" ? (options.Descending ? "Z to A" : "A to Z") : options.Descending ? "newest first" : "oldest first") +
+            (options.GroupByCamera ? ", grouped by camera." : ".") +
+            (options.SortKey == "filename" ? "" : options.MissingTime switch
+            {
+                Core.MissingTimePolicy.FileModified => " Images without this date use the file's last change date.",
+                Core.MissingTimePolicy.Exclude => " Images without this date keep their names.",
+                _ => " Images without this date go at the end."
+            });
+        PreviewNote.Text = plan.Errors.Count > 0
+            ? plan.Errors[0] + (plan.Errors.Count > 1 ? $" ({plan.Errors.Count - 1:N0} more problems to fix.)" : "")
+            : excluded > 0 ? $"{FormatCount(excluded, "image")} without this date will keep {(excluded == 1 ? "its name" : "their names")}."
+            : missing > 0 ? $"{FormatCount(missing, "image")} without this date {(missing == 1 ? "is" : "are")} placed at the end."
+            : photos.Count > 0 && changes == 0 ? "Every image already has its new name." : "";
+        UpdateActions();
     }
 
     private void OptionsChanged(object sender, RoutedEventArgs e)
@@ -313,7 +354,7 @@ public partial class RenameView
             StartBox.Text = saved.Start.ToString();
             StepBox.Text = saved.Step.ToString();
             DigitsBox.Text = saved.Digits.ToString();
-            StyleBox.SelectedIndex = (int)saved.Style;
+            StyleBox.SelectedIndex = Math.Max(0, Array.IndexOf(Styles, saved.Style));
             SeparatorBox.SelectedIndex = Math.Max(0, Array.IndexOf(new[] { "_", "-", " ", "" }, saved.Separator));
             SortBox.SelectedItem = FriendlySortFields.FirstOrDefault(s => s.Key == saved.SortKey) ?? FriendlySortFields[0];
             DirectionBox.SelectedIndex = saved.Descending ? 1 : 0;
