@@ -76,7 +76,7 @@ public static class RenamePlanner
                 Fail(row, "A file outside this batch already has this name: " + row.NewName);
         }
         foreach (var same in rows.GroupBy(r => r.TargetPath, StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1))
-            foreach (var row in same) Fail(row, "Two images would get the same name: " + row.NewName);
+            foreach (var row in same) Fail(row, "Two images would get the same name: " + Path.GetFileName(same.Key));
         return new RenamePlan(rows, errors);
     }
 
