@@ -14,6 +14,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        Page("Other photo tools", new MetadataToolsView(session));
         session.StateChanged += (_, _) => ShowState();
         ShowState();
     }

@@ -105,12 +105,12 @@ public sealed class MetadataImportWindow : Window
 		bottom.Children.Add(actions);
 		DockPanel.SetDock(bottom, Dock.Bottom);
 		root.Children.Add(bottom);
-		mapping.Columns.Add(Column("PHOTO", nameof(MetadataReportPreviewRow.FileName), 180));
-		mapping.Columns.Add(new DataGridTextColumn { Header = "DETAIL", Binding = new Binding(nameof(MetadataReportPreviewRow.Key)) { Converter = new PhotoDetailLabelConverter() }, Width = 190 });
-		mapping.Columns.Add(Column("CURRENT", nameof(MetadataReportPreviewRow.Before), 1, true));
-		mapping.Columns.Add(Column("FROM REPORT", nameof(MetadataReportPreviewRow.After), 1, true));
-		mapping.Columns.Add(Column("REVIEW", nameof(MetadataReportPreviewRow.Status), 205));
-		var technicalColumn = Column("TECHNICAL NAME", nameof(MetadataReportPreviewRow.Key), 220);
+		mapping.Columns.Add(Column("PHOTO", nameof(MetadataImportRow.FileName), 180));
+		mapping.Columns.Add(new DataGridTextColumn { Header = "DETAIL", Binding = new Binding(nameof(MetadataImportRow.Key)) { Converter = new PhotoDetailLabelConverter() }, Width = 190 });
+		mapping.Columns.Add(Column("CURRENT", nameof(MetadataImportRow.Before), 1, true));
+		mapping.Columns.Add(Column("FROM REPORT", nameof(MetadataImportRow.After), 1, true));
+		mapping.Columns.Add(Column("REVIEW", nameof(MetadataImportRow.Status), 205));
+		var technicalColumn = Column("TECHNICAL NAME", nameof(MetadataImportRow.Key), 220);
 		technicalColumn.Visibility = Visibility.Collapsed;
 		mapping.Columns.Add(technicalColumn);
 		technical.Checked += (_, _) => technicalColumn.Visibility = Visibility.Visible;
