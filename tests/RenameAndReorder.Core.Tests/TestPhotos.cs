@@ -31,6 +31,14 @@ public sealed class TestPhotos : IDisposable
 
     public async Task<List<PhotoAsset>> ReadAsync(params string[] paths) => await Tool.ReadAsync(paths);
 
+    /// <summary>Prepares and applies the plans the way the review step does, then reads the photos again.</summary>
+    public async Task<List<PhotoAsset>> ApplyAsync(IReadOnlyList<FileEditPlan> plans)
+    {
+        var transactions = new MetadataTransactions(DataRoot, Tool);
+        await transactions.ApplyAsync(await transactions.PrepareAsync(plans, "Test edit"));
+        return await Tool.ReadAsync(plans.Select(p => p.Path));
+    }
+
     public static string ExifTool(params string[] args)
     {
         var start = new ProcessStartInfo(Launcher) { RedirectStandardOutput = true, RedirectStandardError = true };
