@@ -14,9 +14,9 @@ public partial class MainWindow : Window
 
     public MainWindow()
     {
-        rename = new RenameView(session);
         InitializeComponent();
-        Page("Rename", rename);
+        Page("Rename", rename = new RenameView(session));
+        Page("Other photo tools", new MetadataToolsView(session));
         session.StateChanged += (_, _) => ShowState();
         ShowState();
     }
