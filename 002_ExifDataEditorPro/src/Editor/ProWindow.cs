@@ -236,12 +236,12 @@ public sealed class ProWindow : Window {
             status.Text = result.Message;
             // Windows may fail before a user can respond. Record that outcome safely; any other unknown
             // local error keeps the pending purchase for a later restore.
-            if (result.Status == ProStoreStatus.RetryLater
+            if (result.Status == ProStoreStatus.PurchaseNotCompleted
                 && result.ErrorCode == null
                 && account.LastAccount?.PendingStorePurchase is { } failedStore) {
                 using var attemptTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
                 await account.RecordStoreNotPurchasedAsync(failedStore.RequestId, attemptTimeout.Token);
-            } else if (result.Status is ProStoreStatus.Purchased or ProStoreStatus.Busy) {
+            } else if (result.Status is ProStoreStatus.OwnedPendingServerVerification or ProStoreStatus.PurchasePendingVerification) {
                 await RestoreStore(token);
             }
             return;
@@ -286,7 +286,7 @@ public sealed class ProWindow : Window {
             status.Text = ex.Message; // Service messages are non-sensitive and already product-level.
         } catch (ProStoreGatewayException ex) {
             // Do not present opaque COM details as account truth or disclose a device identifier.
-            status.Text = ex.Status == ProStoreStatus.NeedsIdentity
+            status.Text = ex.Status == ProStoreStatus.WrongApp
                 ? "Open the Microsoft Store edition to restore this purchase."
                 : "Microsoft Store could not check your purchase. Try Restore Store purchases again before buying.";
         } catch (Exception ex) when (ex is not OutOfMemoryException) {

@@ -39,7 +39,7 @@ public sealed class ProMicrosoftStoreClient : IProMicrosoftStoreGateway
         var currentStoreId = await GetCurrentAppIdAsync(token);
         if (currentStoreId != AppStoreId)
         {
-            throw new ProStoreGatewayException(ProStoreStatus.StoreEditionRequired);
+            throw new ProStoreGatewayException(ProStoreStatus.WrongApp);
         }
 
         var result = await Context().GetCustomerCollectionsIdAsync(
@@ -66,7 +66,7 @@ public sealed class ProMicrosoftStoreClient : IProMicrosoftStoreGateway
     {
         if (authorizePurchase is null)
         {
-            throw new ProStoreGatewayException(ProStoreStatus.StorePrompt);
+            throw new ProStoreGatewayException(ProStoreStatus.Unavailable);
         }
         await authorizePurchase(true);
         var result = await Context().RequestPurchaseAsync(RefillStoreId);
@@ -87,27 +87,27 @@ public sealed class ProMicrosoftStoreClient : IProMicrosoftStoreGateway
         owner.Dispatcher.VerifyAccess();
         if (!owner.IsLoaded)
         {
-            throw new ProStoreGatewayException(ProStoreStatus.StorePrompt);
+            throw new ProStoreGatewayException(ProStoreStatus.Unavailable);
         }
         using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
         var principal = new System.Security.Principal.WindowsPrincipal(identity);
         if (principal.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator))
         {
-            throw new ProStoreGatewayException(ProStoreStatus.StorePrompt);
+            throw new ProStoreGatewayException(ProStoreStatus.Unavailable);
         }
         string family;
         try { family = Package.Current.Id.FamilyName; }
-        catch (Exception ex) when (ex is not OutOfMemoryException) { throw new ProStoreGatewayException(ProStoreStatus.StoreEditionRequired, ex.HResult); }
+        catch (Exception ex) when (ex is not OutOfMemoryException) { throw new ProStoreGatewayException(ProStoreStatus.WrongApp, ex.HResult); }
         if (family != PackageFamilyName)
         {
-            throw new ProStoreGatewayException(ProStoreStatus.StoreEditionRequired);
+            throw new ProStoreGatewayException(ProStoreStatus.WrongApp);
         }
         if (context is null)
         {
             var handle = new WindowInteropHelper(owner).EnsureHandle();
             if (handle == IntPtr.Zero)
             {
-                throw new ProStoreGatewayException(ProStoreStatus.StorePrompt);
+                throw new ProStoreGatewayException(ProStoreStatus.Unavailable);
             }
             var storeContext = StoreContext.GetDefault();
             InitializeWithWindow.Initialize(storeContext, handle);
@@ -142,7 +142,7 @@ public sealed class ProMicrosoftStoreClient : IProMicrosoftStoreGateway
     {
         if (authorizePurchase is null)
         {
-            throw new ProStoreGatewayException(ProStoreStatus.StorePrompt);
+            throw new ProStoreGatewayException(ProStoreStatus.Unavailable);
         }
         await authorizePurchase(false);
         var result = await Context().RequestPurchaseAsync(ProStoreId);
@@ -169,7 +169,7 @@ public sealed class ProMicrosoftStoreClient : IProMicrosoftStoreGateway
     {
         if (error is not null)
         {
-            throw new ProStoreGatewayException(ProStoreStatus.ServiceUnavailable, error.HResult);
+            throw new ProStoreGatewayException(ProStoreStatus.StoreError, error.HResult);
         }
     }
 }
