@@ -5,9 +5,12 @@ namespace RenameAndReorder.Core.Tests;
 /// <summary>A temporary folder with tiny JPEGs whose tags are written by the real ExifTool behind the stubs/ launcher.</summary>
 public sealed class TestPhotos : IDisposable
 {
-    // An 8×8 grey baseline JPEG: quantisation, frame, two Huffman tables and one scan.
-    static readonly byte[] TinyJpeg = Convert.FromHexString(
-        "ffd8ffdb0043" + "00" + string.Concat(Enumerable.Repeat("01", 64)) +
+    static readonly byte[] TinyJpeg = Jpeg();
+
+    /// <summary>An 8×8 grey baseline JPEG (quantisation, frame, two Huffman tables, one scan) as bytes; previews made
+    /// with other <paramref name="quantisation"/> values differ in their bytes, the further apart the more.</summary>
+    public static byte[] Jpeg(byte quantisation = 1) => Convert.FromHexString(
+        "ffd8ffdb0043" + "00" + string.Concat(Enumerable.Repeat(quantisation.ToString("x2"), 64)) +
         "ffc0000b080008000801011100" +
         "ffc40014000100000000000000000000000000000000" +
         "ffc40014100100000000000000000000000000000000" +
