@@ -16,6 +16,8 @@ public partial class MainWindow : Window
         InitializeComponent();
         session.StateChanged += (_, _) => ShowState();
         ShowState();
+        Page("Photo Details", new MetadataView(session));
+        Page("History & restore", new HistoryView(session));
     }
 
     public Task AddPathsAsync(IEnumerable<string> paths) => session.AddPathsAsync(paths);

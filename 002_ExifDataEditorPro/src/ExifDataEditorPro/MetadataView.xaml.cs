@@ -19,6 +19,8 @@ public partial class MetadataView : UserControl
         this.session = session;
         InitializeComponent();
         FilterChips.ItemsSource = filters;
+        FilterOperation.ItemsSource = Enum.GetValues<FilterOperator>();
+        FilterOperation.SelectedIndex = 0;
         session.Changed += (_, _) => RefreshLibrary();
         session.StateChanged += (_, _) => UpdateSelection();
         ready = true;
