@@ -16,7 +16,9 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         Page("Rename", rename = new RenameView(session));
+        Page("Photo Details", new MetadataView(session));
         Page("Other photo tools", new MetadataToolsView(session));
+        Page("History & restore", new HistoryView(session));
         session.StateChanged += (_, _) => ShowState();
         ShowState();
     }
