@@ -394,7 +394,7 @@ public sealed class LocalVisualPairSearch : IDisposable
         return values.Select(v => (float)(v / norm)).ToArray();
     }
 
-    private static SessionOptions Options() => new()
+    internal static SessionOptions Options() => new()
     {
         EnableMemoryPattern = false,
         ExecutionMode = ExecutionMode.ORT_SEQUENTIAL,
@@ -402,12 +402,12 @@ public sealed class LocalVisualPairSearch : IDisposable
         LogSeverityLevel = OrtLoggingLevel.ORT_LOGGING_LEVEL_ERROR
     };
 
-    private static bool CanFallBack(Exception error) => error is OnnxRuntimeException
+    internal static bool CanFallBack(Exception error) => error is OnnxRuntimeException
         or DllNotFoundException or EntryPointNotFoundException or InvalidOperationException
         or TypeInitializationException or IOException or JsonException or NotSupportedException
         or COMException;
 
-    private static string ShortError(Exception error)
+    internal static string ShortError(Exception error)
     {
         string message = error.Message.Replace('\r', ' ').Replace('\n', ' ');
         return message.Length <= 150 ? message : message[..150] + "…";
