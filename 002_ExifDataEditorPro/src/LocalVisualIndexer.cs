@@ -23,8 +23,6 @@ public sealed class LocalVisualIndexer : IDisposable
     private const int Side = 224;
     private static readonly float[] Mean = { 0.48145466f, 0.4578275f, 0.40821073f };
     private static readonly float[] Deviation = { 0.26862954f, 0.26130258f, 0.27577711f };
-    private static readonly HashSet<string> Decodable = new(StringComparer.OrdinalIgnoreCase)
-        { ".jpg", ".jpeg", ".jpe", ".jfif", ".png", ".bmp", ".gif", ".tif", ".tiff" };
     private readonly ExifToolClient tool;
     private readonly string modelPath;
     private readonly string cacheDirectory;
@@ -132,22 +130,9 @@ public sealed class LocalVisualIndexer : IDisposable
         return output.ToArray();
     }
 
-    private async Task<byte[]> ReadImageAsync(PhotoAsset photo, CancellationToken cancellation)
-    {
-        if (Decodable.Contains(Path.GetExtension(photo.Path)))
-        {
-            return await File.ReadAllBytesAsync(photo.Path, cancellation).ConfigureAwait(false);
-        }
-        foreach (var tag in new[] { "JpgFromRaw", "PreviewImage", "ThumbnailImage" })
-        {
-            var candidate = await tool.ExtractPreviewAsync(photo.Path, tag, cancellation).ConfigureAwait(false);
-            if (ExifToolClient.IsJpeg(candidate))
-            {
-                return candidate;
-            }
-        }
-        throw new InvalidDataException(photo.FileName + " has no embedded JPEG preview to compare.");
-    }
+    private async Task<byte[]> ReadImageAsync(PhotoAsset photo, CancellationToken cancellation) =>
+        await ImagePreview.ReadImageAsync(tool, photo.Path, ["JpgFromRaw", "PreviewImage", "ThumbnailImage"], cancellation).ConfigureAwait(false)
+        ?? throw new InvalidDataException(photo.FileName + " has no embedded JPEG preview to compare.");
 
     /// <summary>Decodes upright in 24-bit colour (BGR), scaled so that its shorter (or longer) side is <paramref name="edge"/>.</summary>
     private static BitmapSource Decode(byte[] bytes, int orientation, int edge, bool shorterSide)

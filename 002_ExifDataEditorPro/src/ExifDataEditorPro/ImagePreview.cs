@@ -58,19 +58,21 @@ public sealed class ImagePreview : UserControl
         image.LayoutTransform = Orientation(shown.Orientation);
     }
 
+    /// <summary>The photo's own bytes where WPF decodes its format, else the first embedded JPEG among <paramref name="tags"/>.</summary>
+    internal static async Task<byte[]?> ReadImageAsync(ExifToolClient tool, string path, string[] tags, CancellationToken cancellation = default)
+    {
+        if (Decodable.Contains(Path.GetExtension(path))) return await File.ReadAllBytesAsync(path, cancellation);
+        foreach (var tag in tags)
+        {
+            var candidate = await tool.ExtractPreviewAsync(path, tag, cancellation);
+            if (ExifToolClient.IsJpeg(candidate)) return candidate;
+        }
+        return null;
+    }
+
     private static async Task<ImageSource?> LoadAsync(string path)
     {
-        byte[]? bytes = null;
-        if (Decodable.Contains(Path.GetExtension(path))) bytes = await File.ReadAllBytesAsync(path);
-        else
-        {
-            var tool = ((App)Application.Current).Session.Tool;
-            foreach (var tag in new[] { "PreviewImage", "JpgFromRaw", "ThumbnailImage" })
-            {
-                var candidate = await tool.ExtractPreviewAsync(path, tag);
-                if (ExifToolClient.IsJpeg(candidate)) { bytes = candidate; break; }
-            }
-        }
+        var bytes = await ReadImageAsync(((App)Application.Current).Session.Tool, path, ["PreviewImage", "JpgFromRaw", "ThumbnailImage"]);
         if (bytes is null) return null;
         var bitmap = new BitmapImage();
         bitmap.BeginInit();
