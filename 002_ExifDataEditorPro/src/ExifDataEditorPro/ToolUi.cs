@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
+using RenameAndReorder.Core;
 
 namespace RenameAndReorder;
 
@@ -24,6 +25,15 @@ public static class ToolUi
         AutomationProperties.SetName(box, label);
         panel.Children.Add(box);
         return box;
+    }
+
+    /// <summary>A side panel showing the first selected photo and how many more are selected.</summary>
+    public static StackPanel SelectedPhotos(IReadOnlyList<PhotoAsset> photos)
+    {
+        var side = new StackPanel { Margin = new Thickness(20, 0, 0, 0) };
+        side.Children.Add(new ImagePreview { Photo = photos[0], Height = 170 });
+        side.Children.Add(Note(photos[0].FileName + (photos.Count > 1 ? $"\nand {photos.Count - 1:N0} more photos" : "")));
+        return side;
     }
 
     public static Expander MoreOptions(string header, UIElement content) => new()

@@ -79,9 +79,7 @@ public sealed class SidecarWindow : Window
         AutomationProperties.SetName(results, "Files saved and notes");
         form.Children.Add(results);
         content.Children.Add(new ScrollViewer { Content = form, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
-        var side = new StackPanel { Margin = new Thickness(20, 0, 0, 0) };
-        side.Children.Add(new ImagePreview { Photo = targets[0], Height = 170 });
-        side.Children.Add(ToolUi.Note(targets[0].FileName + (targets.Count > 1 ? $"\nand {targets.Count - 1:N0} more photos" : "")));
+        var side = ToolUi.SelectedPhotos(targets);
         Grid.SetColumn(side, 1);
         content.Children.Add(side);
         root.Children.Add(content);
