@@ -21,6 +21,14 @@ public class ExifToolTests
     }
 
     [Fact]
+    public async Task ReadingOnlyFilesThatCannotBeReadGivesThePlainMessage()
+    {
+        using var photos = new TestPhotos();
+        var error = await Assert.ThrowsAsync<IOException>(() => photos.Tool.ReadAsync([Path.Combine(photos.Folder, "gone.jpg")]));
+        Assert.Equal("Some selected files could not be read. Check file access and retry.", error.Message);
+    }
+
+    [Fact]
     public void MetadataExtractorReaderReadsCaptureTimeCameraAndValues()
     {
         using var photos = new TestPhotos();
@@ -90,6 +98,7 @@ public class ExifToolTests
             File.WriteAllText(Path.Combine(library, "IO", codec, "Brotli.pm"), ExifToolSecurity.DisabledModuleText);
         ExifToolSecurity.VerifyBundledEngine(engine);
         ExifToolSecurity.VerifyBundledEngine(TestPhotos.Launcher);
+        ExifToolSecurity.RemoveLegacyBrotliBinary(engine);
 
         var legacy = Path.Combine(library, "auto", "IO", "Compress", "Brotli", "Brotli.xs.dll");
         Directory.CreateDirectory(Path.GetDirectoryName(legacy)!);

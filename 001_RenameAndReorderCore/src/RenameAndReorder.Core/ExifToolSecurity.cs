@@ -19,7 +19,7 @@ public static class ExifToolSecurity
     public static void RemoveLegacyBrotliBinary(string executable)
     {
         VerifyStubs(executable);
-        File.Delete(LegacyBinary(executable));
+        if (File.Exists(LegacyBinary(executable))) File.Delete(LegacyBinary(executable));
         VerifyBundledEngine(executable);
     }
 

@@ -69,7 +69,7 @@ public partial class App : Application
             {
                 using var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
                 await pipe.ConnectAsync(5000);
-                await JsonSerializer.SerializeAsync(pipe, paths);
+                await JsonSerializer.SerializeAsync(pipe, paths.Select(Path.GetFullPath).ToArray());
                 await pipe.FlushAsync();
             }
             catch (Exception ex) { MessageBox.Show("Could not send images to the running app: " + ex.Message, "Photo Time Fixer"); }

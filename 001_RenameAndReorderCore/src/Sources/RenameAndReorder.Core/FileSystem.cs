@@ -24,7 +24,7 @@ public sealed class ExifToolClient(string executable)
         };
         args.AddRange(unique);
         var result = await RunAsync(args, cancellation);
-        using var document = JsonDocument.Parse(result.Output);
+        using var document = JsonDocument.Parse(string.IsNullOrWhiteSpace(result.Output) ? "[]" : result.Output);
         var photos = new List<PhotoAsset>();
         foreach (var item in document.RootElement.EnumerateArray())
         {

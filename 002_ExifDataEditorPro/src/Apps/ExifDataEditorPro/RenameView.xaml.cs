@@ -283,7 +283,7 @@ public partial class RenameView
         try
         {
             var changed = await Task.Run(operation);
-            await session.ReloadAsync(changed, renamedGroups);
+            await session.ReloadAsync(changed.Concat(session.Assets.Select(p => p.Path)), renamedGroups);
             photos.Clear();
             photos.AddRange(session.Assets.Select(p => p.ToPhoto()));
             SetBusy(false);
