@@ -26,6 +26,7 @@ public sealed class AccountServiceStandIn : HttpMessageHandler
     int available, reserved;
     Checkout? openCheckout;
     ManagedStorePurchaseAttempt? storePurchase;
+    string? storePaid; // the Store attempt that the Microsoft Store holds as bought
 
     /// <summary>How many comparisons a search job allows (the client accepts 1 to 120).</summary>
     public int ComparisonsPerSearch { get; set; } = 120;
@@ -52,6 +53,9 @@ public sealed class AccountServiceStandIn : HttpMessageHandler
         }
     }
 
+    /// <summary>The Microsoft Store holds the pending Store purchase as bought: the next restore verifies it.</summary>
+    public void PayStorePurchase() { lock (gate) storePaid = (storePurchase ?? throw new InvalidOperationException("No Store purchase is pending.")).RequestId; }
+
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         var text = request.Content is null ? "" : await request.Content.ReadAsStringAsync(cancellationToken);
@@ -72,8 +76,7 @@ public sealed class AccountServiceStandIn : HttpMessageHandler
                 "/api/store/associate" => Reply(new ManagedStoreAssociation(Secret(), accountId)),
                 "/api/store/purchase/start" => StartStorePurchase(String(input, "offer"), String(input, "requestId")),
                 "/api/store/purchase/not-purchased" => StoreNotPurchased(String(input, "requestId")),
-                // Nothing can be verified with the Microsoft Store here: nothing is restored, a pending attempt stays pending.
-                "/api/store/restore" => String(input, "collectionsId") is { Length: > 0 } ? Reply(new { }) : Error(HttpStatusCode.BadRequest, "invalid_request"),
+                "/api/store/restore" => String(input, "collectionsId") is { Length: > 0 } ? RestoreStore() : Error(HttpStatusCode.BadRequest, "invalid_request"),
                 "/api/search-jobs" => StartJob(String(input, "idempotencyKey"), String(input, "mode"), input.TryGetProperty("privacyApproved", out var approved) && approved.ValueKind == JsonValueKind.True),
                 _ when path.StartsWith("/api/search-jobs/", StringComparison.Ordinal) => JobEndpoint(path["/api/search-jobs/".Length..].Split('/'), input),
                 _ => Error(HttpStatusCode.NotFound, "not_found")
@@ -149,6 +152,18 @@ public sealed class AccountServiceStandIn : HttpMessageHandler
     {
         if (storePurchase is null || storePurchase.RequestId != requestId) return Error(HttpStatusCode.Conflict, "store_purchase_pending");
         storePurchase = null;
+        return Reply(new { });
+    }
+
+    // A pending attempt that the Microsoft Store holds as bought is settled: Pro with its 10 searches, or 10 more searches.
+    HttpResponseMessage RestoreStore()
+    {
+        if (storePurchase is not null && storePurchase.RequestId == storePaid)
+        {
+            if (storePurchase.Offer == "pro") pro = true;
+            available += 10;
+            storePurchase = null;
+        }
         return Reply(new { });
     }
 

@@ -1,6 +1,6 @@
 // Stands in for the Microsoft Store (Windows.Services.Store behind the app's ProMicrosoftStoreClient), which exists only
 // for the Store edition on Windows. Unless a test sets otherwise it is a Store where this is not the Store app, nothing
-// is offered, a purchase is not completed and nothing is owned.
+// is offered, a purchase is not completed and nothing is owned. A Pro purchase that succeeds is owned afterwards.
 using RenameAndReorder.Core;
 
 namespace RenameAndReorder.Stubs;
@@ -18,7 +18,12 @@ public sealed class MicrosoftStoreStandIn : IProMicrosoftStoreGateway
     public Task<string?> GetCurrentAppIdAsync(CancellationToken cancellationToken) => Task.FromResult(AppId);
     public Task<ProStoreOffer?> GetAvailableProOfferAsync(CancellationToken cancellationToken) => Task.FromResult(ProOffer);
     public Task<ProStoreOffer?> GetAvailableRefillOfferAsync(CancellationToken cancellationToken) => Task.FromResult(RefillOffer);
-    public Task<ProStorePurchaseResponse> RequestProPurchaseAsync() => Purchase();
+    public Task<ProStorePurchaseResponse> RequestProPurchaseAsync()
+    {
+        if (PurchaseFailure is null && PurchaseResponse.Outcome == ProStorePurchaseOutcome.Succeeded)
+            License = License with { OwnedDurableSkuIds = [.. License.OwnedDurableSkuIds, ProMicrosoftStoreIds.Pro + "/0010"] };
+        return Purchase();
+    }
     public Task<ProStorePurchaseResponse> RequestRefillPurchaseAsync() => Purchase();
     public Task<ProStoreLicenseSnapshot?> GetCurrentLicenseAsync(CancellationToken cancellationToken) => Task.FromResult<ProStoreLicenseSnapshot?>(License);
 

@@ -114,6 +114,20 @@ public sealed class ProAccountTests : IDisposable
     }
 
     [Fact]
+    public async Task ARefillPaidWhileTheAppWasClosedSettlesAtTheNextRefresh()
+    {
+        await store.SaveAsync(service.SignIn());
+        service.SetAccount(pro: true, searches: 0);
+        await client.BeginCheckoutAsync(refill: true);
+        service.PayCheckout();
+
+        var restarted = Client(new ManagedAccountStore(data));
+        Assert.Equal(10, (await restarted.RefreshPurchasesAsync()).AvailableSearches);
+        Assert.True(restarted is { PendingPurchase: null, PendingPurchaseStatus: null });
+        Assert.Equal("checkout.stripe.com", (await restarted.BeginCheckoutAsync(refill: true)).Host);
+    }
+
+    [Fact]
     public async Task AStorePurchaseAttemptBlocksOtherPurchasesUntilRecordedAsNotPurchased()
     {
         await store.SaveAsync(service.SignIn());
@@ -122,6 +136,34 @@ public sealed class ProAccountTests : IDisposable
         Assert.Equal("purchases_unavailable", await Refused(() => client.BeginCheckoutAsync(refill: false)));
         Assert.True(await client.RecordStoreNotPurchasedAsync(attempt.RequestId) is { PendingStorePurchase: null, Pro: false });
         Assert.False((await client.RestoreStoreAsync("collections-id")).Pro);
+    }
+
+    // As ProWindow buys in the Store edition: the purchase is authorized with our service, made in the Store, then restored.
+    [Fact]
+    public async Task AStoreProPurchaseTheStoreCompletesIsVerifiedAsProWithTenSearches()
+    {
+        await store.SaveAsync(service.SignIn());
+        var microsoftStore = new MicrosoftStoreStandIn { AppId = ProMicrosoftStoreIds.App, ProOffer = ProStoreTests.Pro, PurchaseResponse = new(ProStorePurchaseOutcome.Succeeded) };
+        await client.BeginStorePurchaseAsync(refill: false);
+        Assert.Equal(ProStoreStatus.OwnedPendingServerVerification, (await new ProMicrosoftStoreService(microsoftStore).PurchaseAsync()).Status);
+        service.PayStorePurchase();
+        Assert.True(await client.RestoreStoreAsync("collections-id") is { Pro: true, AvailableSearches: 10, PendingStorePurchase: null });
+    }
+
+    [Fact]
+    public async Task RestoreVerifiesAnOwnedStorePurchaseAndWithTheDefaultsRestoresNothing()
+    {
+        await store.SaveAsync(service.SignIn());
+        var microsoftStore = new MicrosoftStoreStandIn { AppId = ProMicrosoftStoreIds.App };
+        var storeService = new ProMicrosoftStoreService(microsoftStore);
+        await client.BeginStorePurchaseAsync(refill: false);
+        Assert.Equal(ProStoreStatus.NotOwned, (await storeService.RestoreAsync()).Status);
+        Assert.True(await client.RestoreStoreAsync("collections-id") is { Pro: false, AvailableSearches: 0, PendingStorePurchase: not null });
+
+        microsoftStore.License = new(true, [ProMicrosoftStoreIds.Pro + "/0010"]);
+        service.PayStorePurchase();
+        Assert.Equal(ProStoreStatus.OwnedPendingServerVerification, (await storeService.RestoreAsync()).Status);
+        Assert.True(await client.RestoreStoreAsync("collections-id") is { Pro: true, AvailableSearches: 10, PendingStorePurchase: null });
     }
 
     [Fact]

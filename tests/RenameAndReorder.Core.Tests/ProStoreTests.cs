@@ -5,9 +5,9 @@ namespace RenameAndReorder.Core.Tests;
 
 public class ProStoreTests
 {
-    // The identities ProMicrosoftStoreService holds for the app, Pro and the refill.
-    const string App = "APP_STORE_ID", ProId = "PRO_STORE_ID";
-    static readonly ProStoreOffer Pro = new(ProId, "Pro", "$5.00", "USD"), Refill = new("REFILL_STORE", "10 AI searches", "$5.00", "USD");
+    // The identities the Store edition and ProMicrosoftStoreService share for the app, Pro and the refill.
+    const string App = ProMicrosoftStoreIds.App, ProId = ProMicrosoftStoreIds.Pro;
+    internal static readonly ProStoreOffer Pro = new(ProId, "Pro", "$5.00", "USD"), Refill = new(ProMicrosoftStoreIds.Refill, "10 AI searches", "$5.00", "USD");
 
     [Fact]
     public async Task OnlyTheStoreAppWithAPricedOfferCanBuy()
@@ -38,8 +38,8 @@ public class ProStoreTests
         var service = new ProMicrosoftStoreService(store);
         foreach (var (outcome, status) in new[]
         {
-            (ProStorePurchaseOutcome.Succeeded, PurchasePendingVerification), (ProStorePurchaseOutcome.AlreadyPurchased, PurchasePendingVerification),
-            (ProStorePurchaseOutcome.Unknown, PurchasePendingVerification), (ProStorePurchaseOutcome.NotPurchased, PurchaseNotCompleted),
+            (ProStorePurchaseOutcome.AlreadyPurchased, PurchasePendingVerification), (ProStorePurchaseOutcome.Unknown, PurchasePendingVerification),
+            (ProStorePurchaseOutcome.NotPurchased, PurchaseNotCompleted),
             (ProStorePurchaseOutcome.NetworkError, NetworkError), (ProStorePurchaseOutcome.ServerError, StoreError)
         })
         {
@@ -53,9 +53,10 @@ public class ProStoreTests
         Assert.Equal(PurchasePendingVerification, (await service.PurchaseAsync()).Status);
         Assert.Equal(PurchasePendingVerification, (await service.PurchaseRefillAsync()).Status);
 
+        // A Pro purchase the Store completes is owned afterwards; a refill waits for our service to verify it.
         store.PurchaseFailure = null;
         store.PurchaseResponse = new(ProStorePurchaseOutcome.Succeeded);
-        store.License = new(true, [ProId + "/0010"]);
+        Assert.Equal(PurchasePendingVerification, (await service.PurchaseRefillAsync()).Status);
         Assert.Equal(OwnedPendingServerVerification, (await service.PurchaseAsync()).Status);
     }
 
@@ -67,7 +68,7 @@ public class ProStoreTests
         Assert.Equal(NotOwned, (await service.RestoreAsync()).Status);
         store.License = new(true, [ProId + "/0010"]);
         Assert.Equal(OwnedPendingServerVerification, (await service.RestoreAsync()).Status);
-        foreach (var license in new ProStoreLicenseSnapshot[] { new(false, [ProId + "/0010"]), new(true, ["REFILL_STORE/0010"]), new(true, [ProId + "/00-1"]) })
+        foreach (var license in new ProStoreLicenseSnapshot[] { new(false, [ProId + "/0010"]), new(true, [ProMicrosoftStoreIds.Refill + "/0010"]), new(true, [ProId + "/00-1"]) })
         {
             store.License = license;
             Assert.Equal(NotOwned, (await service.RestoreAsync()).Status);

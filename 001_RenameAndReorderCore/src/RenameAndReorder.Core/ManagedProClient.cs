@@ -91,6 +91,7 @@ public sealed partial class ManagedProClient
         {
             PendingPurchaseStatus = "unknown";
             PendingPurchaseUrl = await CheckoutUrlAsync(checkout.Refill, checkout.RequestId, token);
+            await ((IManagedCheckoutStore)store).SaveAsync(PendingPurchase = checkout with { Opened = true }, token);
             PendingPurchaseStatus = "pending";
         }
         if (PendingPurchaseStatus == "pending" && PendingPurchaseUrl is not null) return PendingPurchaseUrl;
@@ -109,6 +110,7 @@ public sealed partial class ManagedProClient
         PendingPurchase = attempt;
         PendingPurchaseStatus = "unknown";
         var url = await CheckoutUrlAsync(refill, attempt.RequestId, token);
+        await recovery.SaveAsync(PendingPurchase = attempt with { Opened = true }, token);
         PendingPurchaseUrl = url;
         PendingPurchaseStatus = "pending";
         return url;
@@ -121,8 +123,8 @@ public sealed partial class ManagedProClient
         var checkout = PendingPurchase;
         if (checkout is null) { PendingPurchaseStatus = null; PendingPurchaseUrl = null; return account; }
         if (account.PendingCheckout) { PendingPurchaseStatus = "pending"; return account; }
-        // A Pro purchase is done once the account is Pro; a refill once its open checkout has closed.
-        if (checkout.Refill ? PendingPurchaseStatus == "pending" : account.Pro)
+        // A Pro purchase is done once the account is Pro; a refill once its opened checkout has closed, also after a restart.
+        if (checkout.Refill ? checkout.Opened || PendingPurchaseStatus == "pending" : account.Pro)
         {
             await ((IManagedCheckoutStore)store).ClearAsync(checkout.AccountId, checkout.RequestId, token);
             PendingPurchase = null;

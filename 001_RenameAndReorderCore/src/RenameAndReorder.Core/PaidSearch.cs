@@ -32,7 +32,7 @@ public sealed record ManagedProConfiguration(
 }
 
 public sealed record ManagedSession(string AccessToken, string? RefreshToken, DateTimeOffset ExpiresAt);
-public sealed record ManagedCheckoutAttempt(string AccountId, bool Refill, string RequestId);
+public sealed record ManagedCheckoutAttempt(string AccountId, bool Refill, string RequestId, bool Opened = false);
 public sealed record ManagedCapabilities(
     [property: JsonRequired] bool CheckoutPro,
     [property: JsonRequired] bool CheckoutRefill,

@@ -2,7 +2,7 @@ namespace RenameAndReorder.Core;
 
 public static class ProMicrosoftStoreIds
 {
-    public const string App = "YOUR_STORE_APP_ID", Pro = "YOUR_STORE_PRO_ID", Refill = "YOUR_STORE_REFILL_ID";
+    public const string App = "YOUR_STORE_APP_ID", Pro = "9NPROXXXXXXX", Refill = "YOUR_STORE_REFILL_ID";
     public const string PackageFamily = "YOUR_PACKAGE_FAMILY_NAME";
 }
 

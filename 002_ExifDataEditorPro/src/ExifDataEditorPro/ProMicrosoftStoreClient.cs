@@ -10,10 +10,10 @@ namespace RenameAndReorder;
 /// <summary>MS Store implementation of Pro/refill gateway. Must run on the UI thread.</summary>
 public sealed class ProMicrosoftStoreClient : IProMicrosoftStoreGateway
 {
-    private const string PackageFamilyName = "<PACKAGE_FAMILY_NAME>";
-    private const string AppStoreId = "<APP_STORE_ID>";
-    private const string ProStoreId = "<PRO_STORE_ID>";
-    private const string RefillStoreId = "<REFILL_STORE_ID>";
+    private const string PackageFamilyName = ProMicrosoftStoreIds.PackageFamily;
+    private const string AppStoreId = ProMicrosoftStoreIds.App;
+    private const string ProStoreId = ProMicrosoftStoreIds.Pro;
+    private const string RefillStoreId = ProMicrosoftStoreIds.Refill;
 
     private readonly Window owner;
     private readonly Func<bool, Task>? authorizePurchase;

@@ -66,9 +66,9 @@ public sealed class ProStoreGatewayException : Exception
 
 public sealed class ProMicrosoftStoreService
 {
-    private const string FixerStoreId = "PRO_STORE_ID";
-    private const string RefillStoreId = "REFILL_STORE";
-    private const string RequiredAppIdentity = "APP_STORE_ID";
+    private const string FixerStoreId = ProMicrosoftStoreIds.Pro;
+    private const string RefillStoreId = ProMicrosoftStoreIds.Refill;
+    private const string RequiredAppIdentity = ProMicrosoftStoreIds.App;
 
     private IProMicrosoftStoreGateway gateway;
     private readonly SemaphoreSlim operations = new(1, 1);
