@@ -97,7 +97,7 @@ public sealed class LocalVisualIndexer : IDisposable
                     WriteCache(cacheFile, vector);
                 }
                 catch (Exception error) when (error is IOException or UnauthorizedAccessException or NotSupportedException
-                    or ArgumentException or FormatException or COMException)
+                    or ArgumentException or FormatException or COMException or InvalidDataException)
                 {
                     failures[photo.Path] = LocalVisualPairSearch.ShortError(error);
                 }

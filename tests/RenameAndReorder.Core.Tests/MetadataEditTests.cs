@@ -63,6 +63,16 @@ public class MetadataEditTests
     }
 
     [Fact]
+    public async Task AccentedCaptionWrittenToAPhotoThatAlreadyHadIptcReadsBackAsWritten()
+    {
+        using var photos = new TestPhotos();
+        var path = photos.Photo("harbour.jpg", "IPTC:City=Oslo");
+        var plans = CommonMetadata.Build([await photos.ReadAsync(path)], new Dictionary<string, string> { ["description"] = "Café at the harbour" });
+
+        Assert.Equal("Café at the harbour", (await photos.ApplyAsync(plans)).Single().Get("IPTC:Caption-Abstract"));
+    }
+
+    [Fact]
     public async Task CommonFieldRulesRefuseBadInputAndLeaveIptcOrEmptyKeywordChangesOut()
     {
         using var photos = new TestPhotos();
@@ -157,6 +167,23 @@ public class MetadataEditTests
         Assert.Equal(originals, [await File.ReadAllBytesAsync(located), await File.ReadAllBytesAsync(plain)]);
         Assert.Equal("Discarded", transactions.Load(batch.Id).State);
         Assert.False(File.Exists(batch.Entries.Single().Staged));
+    }
+
+    [Fact]
+    public async Task ASharingCopyOfAllThreeCategoriesKeepsNoLensSerialWindowsTitleOrGpsTime()
+    {
+        using var photos = new TestPhotos();
+        PhotoAsset[] targets = [await photos.ReadAsync(photos.Photo("walk.jpg", "ExifIFD:LensSerialNumber=L123", "IFD0:XPTitle=Walk", "GPS:GPSTimeStamp=10:20:30", "IFD0:Model=Cam"))];
+        var destination = Directory.CreateDirectory(Path.Combine(photos.Folder, "shared")).FullName;
+        var transactions = new MetadataTransactions(photos.DataRoot, photos.Tool);
+
+        var batch = await transactions.PrepareAsync(MetadataBatchRecipes.PrivacyPlans(targets, "personal", includeUnchanged: true), "Prepare for sharing · All three categories");
+        var result = await MetadataCopyExport.ExportAsync(batch, destination, targets);
+
+        Assert.True(result.Succeeded, result.Error);
+        var shared = await photos.ReadAsync(result.CompletedPaths.Single());
+        Assert.DoesNotContain(shared.Values.Keys, key => key is "ExifIFD:LensSerialNumber" or "IFD0:XPTitle" || key.StartsWith("GPS:"));
+        Assert.Equal("Cam", shared.Get("IFD0:Model"));
     }
 
     [Fact]

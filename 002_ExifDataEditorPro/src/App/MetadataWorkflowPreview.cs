@@ -9,6 +9,7 @@ public static class MetadataWorkflowPreview
     public static async Task<bool> ShowAsync(Window owner, LibrarySession session, IReadOnlyList<FileEditPlan> plans, string title,
         bool exportCopies = false, IReadOnlyList<PhotoAsset>? exportTargets = null)
     {
+        if (plans.Count == 0) return false;
         if (session.IsBusy) throw new InvalidOperationException("Another task is still running. Wait for it to finish, then review again.");
         MetadataBatch batch;
         session.SetBusy(true, "Preparing your changes for review…");

@@ -128,6 +128,8 @@ public sealed class ExifToolClient(string executable)
                 var targetName = field.Type == "lang-alt" ? edit.Key + "-x-default" : edit.Key;
                 commands.Add("-" + targetName + "<=" + directValuePath);
             }
+            if (edits.Any(e => e.Mode != EditMode.Remove && e.Key.StartsWith("IPTC:", StringComparison.OrdinalIgnoreCase)))
+                commands.Add("-IPTC:CodedCharacterSet=UTF8");
             commands.Add(Path.GetFullPath(path));
             if (++jobIndex < jobs.Count) commands.Add("-execute");
         }
