@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
+using Microsoft.Win32;
 using RenameAndReorder.Core;
 
 namespace RenameAndReorder;
@@ -34,6 +35,24 @@ public static class ToolUi
         side.Children.Add(new ImagePreview { Photo = photos[0], Height = 170 });
         side.Children.Add(Note(photos[0].FileName + (photos.Count > 1 ? $"\nand {photos.Count - 1:N0} more photos" : "")));
         return side;
+    }
+
+    /// <summary>The folder row under a "Beside each photo / In a folder I choose" list: usable only for the second choice.</summary>
+    public static void FolderChoice(Panel panel, ComboBox place, TextBox folder, string name, string dialogTitle)
+    {
+        var row = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
+        var choose = new Button { Content = "Choose folder…", Margin = new Thickness(10, 0, 0, 0), IsEnabled = false };
+        DockPanel.SetDock(choose, Dock.Right);
+        row.Children.Add(choose);
+        AutomationProperties.SetName(folder, name);
+        row.Children.Add(folder);
+        panel.Children.Add(row);
+        place.SelectionChanged += (_, _) => choose.IsEnabled = folder.IsEnabled = place.SelectedIndex == 1;
+        choose.Click += (_, _) =>
+        {
+            var dialog = new OpenFolderDialog { Title = dialogTitle, Multiselect = false };
+            if (dialog.ShowDialog(Window.GetWindow(panel)) == true) folder.Text = dialog.FolderName;
+        };
     }
 
     public static Expander MoreOptions(string header, UIElement content) => new()

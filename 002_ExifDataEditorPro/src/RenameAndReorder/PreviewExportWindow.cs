@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using Microsoft.Win32;
 using RenameAndReorder.Core;
 
 namespace RenameAndReorder;
@@ -64,19 +63,7 @@ public sealed class PreviewExportWindow : Window
         ToolUi.Label(form, "Where should they be saved?");
         AutomationProperties.SetName(place, "Where to save the previews");
         form.Children.Add(place);
-        var folderRow = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
-        var choose = new Button { Content = "Choose folder…", Margin = new Thickness(10, 0, 0, 0), IsEnabled = false };
-        DockPanel.SetDock(choose, Dock.Right);
-        folderRow.Children.Add(choose);
-        AutomationProperties.SetName(folder, "Folder for the previews");
-        folderRow.Children.Add(folder);
-        form.Children.Add(folderRow);
-        place.SelectionChanged += (_, _) => choose.IsEnabled = folder.IsEnabled = place.SelectedIndex == 1;
-        choose.Click += (_, _) =>
-        {
-            var dialog = new OpenFolderDialog { Title = "Choose a folder for the JPEG previews", Multiselect = false };
-            if (dialog.ShowDialog(this) == true) folder.Text = dialog.FolderName;
-        };
+        ToolUi.FolderChoice(form, place, folder, "Folder for the previews", "Choose a folder for the JPEG previews");
         form.Children.Add(keepExtension);
         AutomationProperties.SetName(results, "Previews saved and notes");
         form.Children.Add(results);

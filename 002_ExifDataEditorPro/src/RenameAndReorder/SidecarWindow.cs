@@ -2,7 +2,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using Microsoft.Win32;
 using RenameAndReorder.Core;
 
 namespace RenameAndReorder;
@@ -58,19 +57,7 @@ public sealed class SidecarWindow : Window
         ToolUi.Label(form, "Where are the photo-info files?");
         AutomationProperties.SetName(place, "Where the photo-info files are");
         form.Children.Add(place);
-        var folderRow = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
-        var choose = new Button { Content = "Choose folder…", Margin = new Thickness(10, 0, 0, 0), IsEnabled = false };
-        DockPanel.SetDock(choose, Dock.Right);
-        folderRow.Children.Add(choose);
-        AutomationProperties.SetName(folder, "Folder for photo-info files");
-        folderRow.Children.Add(folder);
-        form.Children.Add(folderRow);
-        place.SelectionChanged += (_, _) => choose.IsEnabled = folder.IsEnabled = place.SelectedIndex == 1;
-        choose.Click += (_, _) =>
-        {
-            var dialog = new OpenFolderDialog { Title = "Choose a folder for photo-info files", Multiselect = false };
-            if (dialog.ShowDialog(this) == true) folder.Text = dialog.FolderName;
-        };
+        ToolUi.FolderChoice(form, place, folder, "Folder for photo-info files", "Choose a folder for photo-info files");
         form.Children.Add(keepExtension);
         form.Children.Add(ToolUi.Note("Existing files are never replaced. When reading, files named either way (IMG_1.CR2.xmp or IMG_1.xmp) are found."));
         form.Children.Add(onlyMissing);
