@@ -122,13 +122,14 @@ public sealed class SidecarWindow : Window
         try
         {
             var directory = Folder();
+            var missingOnly = onlyMissing.IsChecked == true;
             SidecarImportPlan plan;
             Start("Reading photo-info files…");
             try
             {
                 var progress = new Progress<string>(session.Report);
                 // A null folder looks for the files beside each photo.
-                plan = await Task.Run(() => session.Tool.PlanSidecarImportAsync(targets, directory!, onlyMissing.IsChecked == true, progress));
+                plan = await Task.Run(() => session.Tool.PlanSidecarImportAsync(targets, directory!, missingOnly, progress));
                 Show([], plan.Notes);
                 status.Text = plan.Files.Count == 0
                     ? "No details to bring in. See the notes for each photo."
