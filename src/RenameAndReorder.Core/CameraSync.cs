@@ -110,8 +110,8 @@ public static class CameraSyncPlanner
         var value = stamp.Local.ToString("yyyy:MM:dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         var fraction = stamp.Local.Ticks % TimeSpan.TicksPerSecond;
         if (fraction > 0) value += "." + fraction.ToString("D7", System.Globalization.CultureInfo.InvariantCulture).TrimEnd('0');
-        if (stamp.Offset is { } offset && offset is var delta)
-            value += $"{(delta < TimeSpan.Zero ? "-" : "+")}{delta.Duration():hh\\:mm}";
+        if (stamp.Offset is { } offset)
+            value += $"{(offset < TimeSpan.Zero ? "-" : "+")}{offset.Duration():hh\\:mm}";
         return value;
     }
 }

@@ -246,8 +246,7 @@ public sealed class ExifToolClient(string executable)
             var temporary = Path.Combine(Path.GetDirectoryName(destination)!, ".exif-export-" + Guid.NewGuid().ToString("N") + ".xmp");
             try
             {
-                var readable = await ReadAsync([source], cancellation);
-                var photo = readable.Single();
+                var photo = (await ReadAsync([source], cancellation)).Single();
                 if (!string.IsNullOrEmpty(photo.Warning)) throw new IOException(photo.Warning);
                 var args = new List<string> { "-n", "-tagsFromFile", source };
                 foreach (var item in MetadataSidecars.PortableFields)
@@ -292,8 +291,7 @@ public sealed class ExifToolClient(string executable)
         {
             cancellation.ThrowIfCancellationRequested();
             progress?.Report("Reading " + Path.GetFileName(match.Sidecar));
-            var readable = await ReadAsync([match.Sidecar], cancellation);
-            var sidecar = readable.Single();
+            var sidecar = (await ReadAsync([match.Sidecar], cancellation)).Single();
             if (sidecar.Get("File:FileType") != "XMP" || !string.IsNullOrEmpty(sidecar.Warning))
                 throw new IOException("The matching sidecar is not a readable XMP file: "
                                       + match.Sidecar + ". " + sidecar.Warning);

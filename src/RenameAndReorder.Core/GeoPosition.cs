@@ -25,7 +25,7 @@ public sealed record GeoPosition(double Latitude, double Longitude, double? Alti
 
     /// <summary>
     /// The photo's embedded position, if any — decimal degrees from the composite GPS tags, falling back to
-    /// the EXIF GPS group and then the XMP eXIF mirror. Returns null when the file carries no usable fix.
+    /// the EXIF GPS group and then the XMP-exif mirror. Returns null when the file carries no usable fix.
     /// </summary>
     public static GeoPosition? FromPhoto(PhotoAsset photo)
     {
@@ -54,8 +54,8 @@ public sealed record GeoPosition(double Latitude, double Longitude, double? Alti
         }
 
         var altitude = Number(photo.Get("Composite:GPSAltitude"))
-            ?? DirectionalNumber("GPS", photo)
-            ?? DirectionalNumber("XMP-exif", photo);
+            ?? SignedAltitude("GPS", photo)
+            ?? SignedAltitude("XMP-exif", photo);
         if (altitude is < -12000 or > 100000) altitude = null;
         return new GeoPosition(latitude!.Value, longitude!.Value, altitude);
     }
@@ -63,7 +63,7 @@ public sealed record GeoPosition(double Latitude, double Longitude, double? Alti
     /// <summary>
     /// The MetadataEdit for each value of fix. Altitude is reference sign plus absolute height (the form
     /// ExifTool writes: 0 above sea level, 1 below). The XMP mirror is written only where the photo already
-    /// carries the matching eXIF tags.
+    /// carries the matching XMP-exif tags.
     /// </summary>
     public IReadOnlyList<MetadataEdit> Edits(PhotoAsset? photo = null)
     {
@@ -101,7 +101,7 @@ public sealed record GeoPosition(double Latitude, double Longitude, double? Alti
             ? number : null;
 
     /// <summary>An unsigned altitude with a 0/1 reference, negated when the reference marks below sea level.</summary>
-    private static double? DirectionalNumber(string group, PhotoAsset photo)
+    private static double? SignedAltitude(string group, PhotoAsset photo)
     {
         var value = Number(photo.Get(group + ":GPSAltitude"));
         var reference = photo.Get(group + ":GPSAltitudeRef").Trim();

@@ -87,6 +87,6 @@ public sealed class ManagedDecisionClient : IPhotoDecisionClient
     {
         if (frames.Count is < 1 or > 3 || target < 0 || target >= frames.Count)
             throw new ArgumentException("Choose up to three photo previews for each camera.");
-        return frames.Select(bytes => Convert.ToBase64String(OpenRouterDecisionsClient.PrepareManagedPreview(bytes))).ToArray();
+        return frames.Select(bytes => Convert.ToBase64String(OpenRouterDecisionClient.PrepareManagedPreview(bytes))).ToArray();
     }
 }

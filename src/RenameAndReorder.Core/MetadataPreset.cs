@@ -40,8 +40,7 @@ public sealed class MetadataPresetStore
     {
         Validate(preset);
         Directory.CreateDirectory(directory);
-        var normalized = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(preset.Name.Trim().ToUpperInvariant())));
-        Export(Path.Combine(directory, normalized + ".json"), preset);
+        Export(Path.Combine(directory, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(preset.Name.Trim().ToUpperInvariant()))) + ".json"), preset);
     }
 
     public static MetadataPreset Import(string path)

@@ -223,13 +223,13 @@ public static class MetadataReports
             string id = row[0], fileName = row[1];
             if (id.Length is 0 or > 100) throw new FormatException("Invalid photo ID.");
             ValidateName(fileName);
-            if (!byPhoto.TryGetValue(id, out var metadata))
+            if (!byPhoto.TryGetValue(id, out var photo))
             {
                 if (byPhoto.Count >= MaximumPhotos) throw new FormatException("The report exceeds 10,000 photos.");
-                metadata = (fileName, new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase));
-                byPhoto.Add(id, metadata);
+                photo = (fileName, new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase));
+                byPhoto.Add(id, photo);
             }
-            if (metadata.FileName != fileName) throw new FormatException("The same photo ID has conflicting filenames.");
+            if (photo.FileName != fileName) throw new FormatException("The same photo ID has conflicting filenames.");
             if (row[2] == "" && row[3] == "Empty" && row[4] == "null") continue;
             CheckTag(row[2]);
             using var value = JsonDocument.Parse(row[4], new JsonDocumentOptions { MaxDepth = 20 });
@@ -237,7 +237,7 @@ public static class MetadataReports
             if (value.RootElement.ValueKind.ToString() != row[3])
                 throw new FormatException("A CSV value does not match its Type column: " + row[2]);
             if (++entryCount > MaximumEntries) throw new FormatException("The report exceeds 250,000 metadata rows.");
-            if (!metadata.Metadata.TryAdd(row[2], value.RootElement.Clone()))
+            if (!photo.Metadata.TryAdd(row[2], value.RootElement.Clone()))
                 throw new FormatException("A photo repeats a metadata field: " + row[2]);
         }
         return new MetadataReport(byPhoto.Select(p => new MetadataReportPhoto(p.Key, p.Value.FileName, null, p.Value.Metadata)).ToArray());
@@ -393,7 +393,7 @@ public static class MetadataReports
                 if (c == '"') { if (cell.Length != 0) throw new FormatException("Unexpected quote inside an unquoted CSV field."); quoted = true; }
                 else cell.Append(c);
             }
-            if (cell.Length > 65_536 + 1024) throw new FormatException("A CSV field is too long.");
+            if (cell.Length > MaximumValueCharacters + 1024) throw new FormatException("A CSV field is too long.");
         }
         if (quoted) throw new FormatException("A CSV quoted field is not closed.");
         if (cell.Length > 0 || quoteClosed || row.Count > 0) { AddCell(); AddRow(); }

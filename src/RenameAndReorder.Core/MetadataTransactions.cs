@@ -367,8 +367,7 @@ public sealed class MetadataTransactions
     {
         await using FileStream stream = new(path, FileMode.Open, FileAccess.Read, FileShare.Read, 128 * 1024,
             FileOptions.Asynchronous | FileOptions.SequentialScan);
-        byte[] data = await SHA256.HashDataAsync(stream, cancellation);
-        return Convert.ToHexString(data);
+        return Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellation));
     }
 
     private static async Task CopyAsync(string from, string to, CancellationToken cancellation)

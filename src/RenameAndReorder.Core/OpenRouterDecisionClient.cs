@@ -15,7 +15,7 @@ public sealed record OpenRouterDecisionOptions
     public int MaximumImageBytes { get; init; } = 2 * 1024 * 1024;
 }
 
-public static class OpenRouterDecisionsClient
+public static class OpenRouterDecisionClient
 {
     /// <summary>Checks one photo preview before it is sent to the account service: a complete JPEG within the size limit.</summary>
     public static byte[] PrepareManagedPreview(byte[] preview)

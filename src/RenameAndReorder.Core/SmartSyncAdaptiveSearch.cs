@@ -31,8 +31,8 @@ public static class SmartSyncAdaptiveSearch
         var completed = completedJudgments.GroupBy(j => j.CandidateId, StringComparer.Ordinal)
             .ToDictionary(g => g.Key, g => g.Distinct().Count() == 1 ? g.First()
                 : new SmartSyncJudgment(g.Key, 0, 0, 1, 30, "Conflicting judgments cannot guide retrieval."), StringComparer.Ordinal);
-        var unchecked_ = candidates.Where(c => !completed.ContainsKey(c.Id)).ToArray();
-        if (unchecked_.Length == 0) return [];
+        var uncheckedCandidates = candidates.Where(c => !completed.ContainsKey(c.Id)).ToArray();
+        if (uncheckedCandidates.Length == 0) return [];
 
         // Estimates are feedback, not a hard segmentation.
         var supported = new HashSet<string>(StringComparer.Ordinal) { referenceCameraId };
@@ -71,7 +71,7 @@ public static class SmartSyncAdaptiveSearch
                 .Select(c => Project(c, camera)).OfType<Vote>().ToArray();
             cameraModes[camera] = Modes(votes, options, true);
         }
-        var edges = unchecked_.GroupBy(EdgeKey).Select(g => new Edge(g.Key, g.ToArray(),
+        var edges = uncheckedCandidates.GroupBy(EdgeKey).Select(g => new Edge(g.Key, g.ToArray(),
             Modes(g.Select(c => new Vote(c, CanonicalDelta(c), c.First.CaptureTime, c.Second.CameraId)).ToArray(), options, false))).ToArray();
         var checkedByEdge = candidates.Where(c => completed.ContainsKey(c.Id)).GroupBy(EdgeKey).ToDictionary(g => g.Key, g => g.ToArray());
 
@@ -143,7 +143,7 @@ public static class SmartSyncAdaptiveSearch
             edgeTaken[choice.Edge.Key] = edgeTaken.GetValueOrDefault(choice.Edge.Key) + 1;
             return true;
         }
-        var limit = Math.Min(maxCount, unchecked_.Length);
+        var limit = Math.Min(maxCount, uncheckedCandidates.Length);
         var exploratoryLimit = limit - (int)Math.Ceiling(limit * options.ExplorationFraction);
         while (selected.Count < exploratoryLimit && Fill(false, false)) { }
         while (selected.Count < limit && Fill(true, false)) { }
@@ -192,17 +192,17 @@ public static class SmartSyncAdaptiveSearch
     }
     private static bool SameNeighborhood(SmartSyncCandidate a, SmartSyncCandidate b, double seconds)
     {
-        var allied = b.First.CameraId == a.First.CameraId ? b.First : b.Second;
-        var secondary = b.First.CameraId == a.Second.CameraId ? b.First : b.Second;
-        return Math.Abs((a.First.CaptureTime - allied.CaptureTime).TotalSeconds) < seconds ||
-               Math.Abs((a.Second.CaptureTime - secondary.CaptureTime).TotalSeconds) < seconds;
+        var firstCounterpart = b.First.CameraId == a.First.CameraId ? b.First : b.Second;
+        var secondCounterpart = b.First.CameraId == a.Second.CameraId ? b.First : b.Second;
+        return Math.Abs((a.First.CaptureTime - firstCounterpart.CaptureTime).TotalSeconds) < seconds ||
+               Math.Abs((a.Second.CaptureTime - secondCounterpart.CaptureTime).TotalSeconds) < seconds;
     }
     private static bool BothNear(SmartSyncCandidate a, SmartSyncCandidate b, double seconds)
     {
-        var allied = b.First.CameraId == a.First.CameraId ? b.First : b.Second;
-        var secondary = b.First.CameraId == a.Second.CameraId ? b.First : b.Second;
-        return Math.Abs((a.First.CaptureTime - allied.CaptureTime).TotalSeconds) <= seconds &&
-               Math.Abs((a.Second.CaptureTime - secondary.CaptureTime).TotalSeconds) <= seconds;
+        var firstCounterpart = b.First.CameraId == a.First.CameraId ? b.First : b.Second;
+        var secondCounterpart = b.First.CameraId == a.Second.CameraId ? b.First : b.Second;
+        return Math.Abs((a.First.CaptureTime - firstCounterpart.CaptureTime).TotalSeconds) <= seconds &&
+               Math.Abs((a.Second.CaptureTime - secondCounterpart.CaptureTime).TotalSeconds) <= seconds;
     }
     private static double Median(IEnumerable<double> values)
     {

@@ -155,7 +155,7 @@ public sealed class SmartSyncAnalysisRunner
         int secondTargetIndex,
         string promptVersion = "sequence-v2")
     {
-        var visual = JsonSerializer.Serialize(new
+        var payload = JsonSerializer.Serialize(new
         {
             Model = "liquid/d1-ultra",
             PromptVersion = promptVersion,
@@ -164,7 +164,7 @@ public sealed class SmartSyncAnalysisRunner
             Second = second.Select(bytes => Convert.ToHexString(SHA256.HashData(bytes))).ToArray(),
             SecondTargetIndex = secondTargetIndex
         });
-        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(visual)));
+        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(payload)));
     }
 
     private async Task<CachedDecision?> ReadCache(string key, CancellationToken token)

@@ -68,22 +68,22 @@ public static class SmartSyncDecisionBudget
             return edge.Quality + Math.Min(6, edge.Independent.Count) * .003 + photographerBonus;
         }
         IEnumerable<Edge> PoolEdges(IEnumerable<Edge> pool) => pool.OrderByDescending(e => Score(e)).ThenBy(e => e.First, StringComparer.Ordinal).ThenBy(e => e.Second, StringComparer.Ordinal);
-        bool GraphEdge(Edge e) => e.Independent.Count >= 2 && !selectedEdges.Contains(e) && connected.Contains(e.First) ^ connected.Contains(e.Second);
-        bool RemainingReference(string id) => !connected.Contains(id);
+        bool BridgeEdge(Edge e) => e.Independent.Count >= 2 && !selectedEdges.Contains(e) && connected.Contains(e.First) ^ connected.Contains(e.Second);
+        bool RemainingCamera(string id) => !connected.Contains(id);
         bool FreshConfirmationEdge(Edge e) => e.Independent.Count >= 2 && !selectedEdges.Contains(e);
         bool ConfirmedConnection(Edge e) => connected.Contains(e.First) && connected.Contains(e.Second);
-        bool RemainingUserRequest(SmartSyncCandidate c) => !selectedIds.Contains(c.Id);
+        bool UnselectedCandidate(SmartSyncCandidate c) => !selectedIds.Contains(c.Id);
         bool FreshRedundantEdge(Edge e) => !selectedEdges.Contains(e);
-        bool FallbackUserRequest(SmartSyncCandidate c) => !selectedIds.Contains(c.Id);
+        bool FallbackCandidate(SmartSyncCandidate c) => !selectedIds.Contains(c.Id);
 
         // First add the depth needed to make the selected clocks connect. Once
         // all cameras are reachable, spend any remaining points on the most
         // independent fresh checks without letting one pair consume the budget.
         while (Remaining() >= 2)
         {
-            var bridge = PoolEdges(edges.Where(GraphEdge)).FirstOrDefault();
+            var bridge = PoolEdges(edges.Where(BridgeEdge)).FirstOrDefault();
             if (bridge is null) break;
-            int reachableCameras = reachable.Count(RemainingReference);
+            int reachableCameras = reachable.Count(RemainingCamera);
             int needed = bridge.Independent.Count >= 3 && Remaining() - 3 >= 2 * Math.Max(0, reachableCameras - 1) ? 3 : 2;
             Take(bridge, bridge.Independent, needed);
             connected.Add(bridge.First);
@@ -104,7 +104,7 @@ public static class SmartSyncDecisionBudget
             added = false;
             foreach (var edge in PoolEdges(edges.Where(selectedEdges.Contains)))
             {
-                var fresh = edge.Independent.FirstOrDefault(RemainingUserRequest);
+                var fresh = edge.Independent.FirstOrDefault(UnselectedCandidate);
                 if (fresh is null || Remaining() == 0) continue;
                 Take(edge, new[] { fresh }, 1);
                 added = true;
@@ -122,7 +122,7 @@ public static class SmartSyncDecisionBudget
             added = false;
             foreach (var edge in PoolEdges(edges))
             {
-                var fresh = edge.Ordered.FirstOrDefault(FallbackUserRequest);
+                var fresh = edge.Ordered.FirstOrDefault(FallbackCandidate);
                 if (fresh is null || Remaining() == 0) continue;
                 Take(edge, new[] { fresh }, 1);
                 added = true;

@@ -27,7 +27,7 @@ public static class SmartSyncEditPlanner
         var byPath = new Dictionary<string, string>(cameraIdByPath, StringComparer.OrdinalIgnoreCase);
         var edits = new List<FileEditPlan>();
         var counts = new Dictionary<string, int>(StringComparer.Ordinal);
-        var alreadyAligned = 0;
+        var missing = 0;
         foreach (var photo in photos)
         {
             if (!byPath.TryGetValue(photo.Path, out var camera) || camera == referenceCameraId ||
@@ -47,13 +47,13 @@ public static class SmartSyncEditPlanner
                 { throw new ArgumentException($"The adjustment moves {photo.FileName} outside the supported date range."); }
                 values.Add(new MetadataEdit(field, EditMode.Set, CameraSyncPlanner.ExifDate(moved)));
             }
-            if (values.Count == 0) { alreadyAligned++; continue; }
+            if (values.Count == 0) { missing++; continue; }
             edits.Add(new FileEditPlan(photo.Path, values));
             counts[camera] = counts.GetValueOrDefault(camera) + 1;
         }
         var corrections = correctionsByCamera.Select(c => new SyncCorrection(
             c.Key, counts.GetValueOrDefault(c.Key), c.Value, null, c.Value, c.Value)).ToArray();
-        return new SyncPlan(edits, corrections, alreadyAligned,
+        return new SyncPlan(edits, corrections, missing,
         [
             "These are the adjustments you chose. Review the exact metadata changes before applying them."
         ]);

@@ -98,11 +98,11 @@ public static class SmartSyncEstimator
 
         var pairs = new List<SmartSyncPairEstimate>();
         SmartSyncCamera[] ordered = cameras.OrderBy(c => c.Id, StringComparer.Ordinal).ToArray();
-        for (int referenceIndex = 0; referenceIndex < ordered.Length; referenceIndex++)
-        for (int otherIndex = referenceIndex + 1; otherIndex < ordered.Length; otherIndex++)
-            pairs.Add(EstimatePair(ordered[referenceIndex].Id, ordered[otherIndex].Id,
-                evidence.Where(e => e.FirstCameraId == ordered[referenceIndex].Id &&
-                                    e.SecondCameraId == ordered[otherIndex].Id).ToArray(), options));
+        for (int firstIndex = 0; firstIndex < ordered.Length; firstIndex++)
+        for (int secondIndex = firstIndex + 1; secondIndex < ordered.Length; secondIndex++)
+            pairs.Add(EstimatePair(ordered[firstIndex].Id, ordered[secondIndex].Id,
+                evidence.Where(e => e.FirstCameraId == ordered[firstIndex].Id &&
+                                    e.SecondCameraId == ordered[secondIndex].Id).ToArray(), options));
 
         if (options.AlignmentMode == SmartSyncAlignmentMode.Rough)
             return EstimateRough(cameras, pairs, referenceCameraId, options, rejected, unreviewed);
@@ -225,9 +225,9 @@ public static class SmartSyncEstimator
                         double correction = corroboration.Correction;
                         string[] supportingCameras = corroboration.Observations.SelectMany(o => o.Anchor.Cameras)
                             .Append(camera.Id).Distinct(StringComparer.Ordinal).ToArray();
-                        double allowance = corroboration.Uncertainty < 10 ? correction : Math.Round(correction / 10, MidpointRounding.AwayFromZero) * 10;
+                        double roundedCorrection = corroboration.Uncertainty < 10 ? correction : Math.Round(correction / 10, MidpointRounding.AwayFromZero) * 10;
                         string actionText = Math.Abs(correction) > corroboration.Uncertainty
-                            ? $"A rough starting point is to move its timestamps about {SmartSyncLanguage.FormatDuration(allowance)} {(correction < 0 ? "earlier" : "later")}."
+                            ? $"A rough starting point is to move its timestamps about {SmartSyncLanguage.FormatDuration(roundedCorrection)} {(correction < 0 ? "earlier" : "later")}."
                             : "It may already be approximately aligned with the main clock.";
                         estimates.Add(new SmartSyncEstimate(
                             camera.Id, SmartSyncStatus.Suggestion, null, correction,

@@ -40,7 +40,7 @@ public static class SmartSyncLanguage
     {
         if (hours is < 0 or > 8784 || minutes is < 0 or > 59 || seconds is < 0 or > 59)
             throw new ArgumentException("Enter valid hours, minutes, and seconds.");
-        var seconds1 = hours * 3600d + minutes * 60d + seconds;
-        return moveEarlier ? -seconds1 : seconds1;
+        var totalSeconds = hours * 3600d + minutes * 60d + seconds;
+        return moveEarlier ? -totalSeconds : totalSeconds;
     }
 }

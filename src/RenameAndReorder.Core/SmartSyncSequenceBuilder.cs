@@ -39,8 +39,7 @@ public static class SmartSyncSequenceBuilder
             foreach (var secondFrame in context.Second.Frames)
             {
                 if (firstFrame.Id == seed.First.Id && secondFrame.Id == seed.Second.Id) continue;
-                var bytes = SHA256.HashData(Encoding.UTF8.GetBytes(firstFrame.Id + "\0" + secondFrame.Id));
-                var id = Convert.ToHexString(bytes).Substring(0, 24);
+                var id = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(firstFrame.Id + "\0" + secondFrame.Id))).Substring(0, 24);
                 if (existingCandidateIds?.Contains(id) == true || !seen.Add(id) ||
                     !TryCosine(firstFrame.Embedding, secondFrame.Embedding, out var similarity) ||
                     similarity < minimumVisualSimilarity) continue;

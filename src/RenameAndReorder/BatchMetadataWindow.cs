@@ -14,7 +14,7 @@ public sealed class BatchMetadataWindow : Window
     private readonly IReadOnlyList<PhotoAsset> targets;
     private readonly bool copy;
     private readonly ComboBox sourceBox = new() { DisplayMemberPath = nameof(PhotoAsset.FileName), MaxDropDownHeight = 250 };
-    private readonly ComboBox profileBox = new() { DisplayMemberPath = nameof(MetadataPrivacyProfile.Name), SelectedValuePath = nameof(PrivacyChoice.Profile) };
+    private readonly ComboBox profileBox = new() { DisplayMemberPath = nameof(PrivacyChoice.Name), SelectedValuePath = nameof(PrivacyChoice.Profile) };
     private readonly CheckBox skipMissing = new() { Content = "Keep existing details when the source photo has none", IsChecked = true };
     private readonly CheckBox showMissing = new() { Content = "Also show details missing from the source photo" };
     private readonly CheckBox exportCopies = new() { Content = "Save new copies and keep my originals unchanged", IsChecked = true };

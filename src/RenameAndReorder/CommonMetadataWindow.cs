@@ -107,8 +107,8 @@ public sealed class CommonMetadataWindow : Window
         System.Windows.Automation.AutomationProperties.SetName(keywordMode, "Keyword changes");
         keywordOptions.Children.Add(keywordMode);
         extraForm.Children.Add(keywordOptions);
-        ((ToggleButton)controls["keywords"].Check).Checked += (_, _) => keywordOptions.Visibility = Visibility.Visible;
-        ((ToggleButton)controls["keywords"].Check).Unchecked += (_, _) => keywordOptions.Visibility = Visibility.Collapsed;
+        controls["keywords"].Check.Checked += (_, _) => keywordOptions.Visibility = Visibility.Visible;
+        controls["keywords"].Check.Unchecked += (_, _) => keywordOptions.Visibility = Visibility.Collapsed;
         AddField("rating", extraForm);
         AddField("label", extraForm);
         extraForm.Children.Add(ToolUi.Note("Color labels are names such as Red or Select. Other photo apps may use different names."));

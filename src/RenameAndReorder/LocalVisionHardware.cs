@@ -30,7 +30,7 @@ public static class LocalVisionHardware
                     {
                         continue;
                     }
-                    ulong memory = (ulong)description.DedicatedVideoMemory;
+                    ulong memory = description.DedicatedVideoMemory;
                     if (best is null || memory > best.DedicatedVideoMemory)
                     {
                         best = new LocalVisionAdapter((int)index, description.Description, memory);

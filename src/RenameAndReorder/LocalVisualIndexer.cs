@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.ML.OnnxRuntime;
 using RenameAndReorder.Core;
-using CoreMath = System.Math;
 
 namespace RenameAndReorder;
 
@@ -146,16 +145,16 @@ public sealed class LocalVisualIndexer : IDisposable
         image.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
         if (wide ^ shorterSide)
         {
-            image.DecodePixelWidth = CoreMath.Min(edge, frame.PixelWidth);
+            image.DecodePixelWidth = Math.Min(edge, frame.PixelWidth);
         }
         else
         {
-            image.DecodePixelHeight = CoreMath.Min(edge, frame.PixelHeight);
+            image.DecodePixelHeight = Math.Min(edge, frame.PixelHeight);
         }
         image.StreamSource = new MemoryStream(bytes);
         image.EndInit();
         var transform = new TransformGroup();
-        double shortSide = CoreMath.Min(image.PixelWidth, image.PixelHeight);
+        double shortSide = Math.Min(image.PixelWidth, image.PixelHeight);
         if (shorterSide && shortSide < edge)
         {
             transform.Children.Add(new ScaleTransform(edge / shortSide, edge / shortSide));
@@ -259,7 +258,7 @@ public sealed class LocalVisualIndexer : IDisposable
     private void CreateCpuSession()
     {
         using var options = LocalVisualPairSearch.Options();
-        options.IntraOpNumThreads = CoreMath.Clamp(Environment.ProcessorCount / 2, 1, 8);
+        options.IntraOpNumThreads = Math.Clamp(Environment.ProcessorCount / 2, 1, 8);
         session = new InferenceSession(modelPath, options);
         ReadNames();
     }

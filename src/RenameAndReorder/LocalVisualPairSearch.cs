@@ -7,7 +7,6 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.ML.OnnxRuntime;
 using RenameAndReorder.Core;
-using CoreMath = System.Math;
 
 namespace RenameAndReorder;
 
@@ -57,8 +56,7 @@ public sealed class LocalVisualPairSearch : IDisposable
         try
         {
             ObjectDisposedException.ThrowIf(disposed, this);
-            var settings = options;
-            return await Task.Run(() => Search(photos, progress, cancellation, settings), cancellation)
+            return await Task.Run(() => Search(photos, progress, cancellation, options), cancellation)
                 .ConfigureAwait(false);
         }
         finally
@@ -103,8 +101,8 @@ public sealed class LocalVisualPairSearch : IDisposable
         }
         // This kernel scores every requested dot product for the whole pair, while
         // retaining only each photo's bounded nearest neighbors.
-        var pair = new float[Rows * Dimensions];
-        var block = new float[Dimensions * Columns];
+        var leftBlock = new float[Rows * Dimensions];
+        var rightBlock = new float[Dimensions * Columns];
         for (int first = 0; first < groups.Length; first++)
         {
             for (int second = first + 1; second < groups.Length; second++)
@@ -117,32 +115,32 @@ public sealed class LocalVisualPairSearch : IDisposable
                 for (int rightStart = 0; rightStart < right.Length; rightStart += Columns)
                 {
                     cancellation.ThrowIfCancellationRequested();
-                    int columns = CoreMath.Min(Columns, right.Length - rightStart);
-                    Array.Clear(block);
+                    int columns = Math.Min(Columns, right.Length - rightStart);
+                    Array.Clear(rightBlock);
                     for (int column = 0; column < columns; column++)
                     {
                         for (int d = 0; d < Dimensions; d++)
                         {
-                            block[d * Columns + column] = right[rightStart + column].Unit[d];
+                            rightBlock[d * Columns + column] = right[rightStart + column].Unit[d];
                         }
                     }
                     for (int leftStart = 0; leftStart < left.Length; leftStart += Rows)
                     {
                         cancellation.ThrowIfCancellationRequested();
-                        int rows = CoreMath.Min(Rows, left.Length - leftStart);
-                        Array.Clear(pair);
+                        int rows = Math.Min(Rows, left.Length - leftStart);
+                        Array.Clear(leftBlock);
                         for (int row = 0; row < rows; row++)
                         {
-                            left[leftStart + row].Unit.CopyTo(pair, row * Dimensions);
+                            left[leftStart + row].Unit.CopyTo(leftBlock, row * Dimensions);
                         }
                         progress?.Report($"Comparing every image across camera clocks · {comparisons:N0} of {assignedWork:N0} comparisons · {deviceLabel}");
-                        var scores = RunWithFallback(pair, block, cancellation);
+                        var scores = RunWithFallback(leftBlock, rightBlock, cancellation);
                         for (int row = 0; row < rows; row++)
                         {
                             cancellation.ThrowIfCancellationRequested();
                             for (int column = 0; column < columns; column++)
                             {
-                                float score = CoreMath.Clamp(scores[row * Columns + column], -1f, 1f);
+                                float score = Math.Clamp(scores[row * Columns + column], -1f, 1f);
                                 if (!float.IsFinite(score))
                                 {
                                     throw new InvalidDataException("The image comparison returned a non-finite similarity.");
@@ -233,7 +231,7 @@ public sealed class LocalVisualPairSearch : IDisposable
     private void CreateCpuSession()
     {
         using var options = Options();
-        options.IntraOpNumThreads = CoreMath.Clamp(Environment.ProcessorCount / 2, 1, 8);
+        options.IntraOpNumThreads = Math.Clamp(Environment.ProcessorCount / 2, 1, 8);
         session = new InferenceSession(Model, options);
     }
 
@@ -267,8 +265,7 @@ public sealed class LocalVisualPairSearch : IDisposable
         {
             using var results = session!.Run(runOptions,
                 new[] { "left", "right" }, new[] { leftTensor, rightTensor }, new[] { "similarity" });
-            var values = results[0].GetTensorDataAsSpan<float>();
-            return values.ToArray();
+            return results[0].GetTensorDataAsSpan<float>().ToArray();
         }
         catch (OnnxRuntimeException) when (cancellation.IsCancellationRequested)
         {
@@ -315,7 +312,7 @@ public sealed class LocalVisualPairSearch : IDisposable
         foreach (var item in potential.Values)
         {
             int bin = span > 0
-                ? CoreMath.Min(binCount - 1,
+                ? Math.Min(binCount - 1,
                     (int)(((double)(first[item.First].CaptureTime.Ticks - firstTicks) / span) * binCount))
                 : (int)((long)item.First * binCount / first.Length);
             bins[bin].Add(item);
@@ -386,7 +383,7 @@ public sealed class LocalVisualPairSearch : IDisposable
         {
             throw new ArgumentException("Every image must have 512 finite visual features.");
         }
-        double norm = CoreMath.Sqrt(values.Sum(v => (double)v * v));
+        double norm = Math.Sqrt(values.Sum(v => (double)v * v));
         if (norm <= 1e-12)
         {
             throw new ArgumentException("An image has an empty visual feature vector.");

@@ -92,8 +92,7 @@ public sealed class LocationWindow : Window
         };
 
         var form = new StackPanel();
-        var controlsScroll = new ScrollViewer { Content = form, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        content.Children.Add(controlsScroll);
+        content.Children.Add(new ScrollViewer { Content = form, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         ToolUi.Label(form, "How would you like to add a location?");
         mode = new ComboBox
         {

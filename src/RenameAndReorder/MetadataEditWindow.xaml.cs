@@ -181,7 +181,7 @@ public partial class MetadataEditWindow : Window
         try
         {
             var preset = CurrentPreset(); presetStore.Save(preset); RefreshPresets();
-            PresetBox.SelectedItem = ((System.Collections.IEnumerable)PresetBox.ItemsSource).OfType<MetadataPreset>().FirstOrDefault(p => p.Name == preset.Name);
+            PresetBox.SelectedItem = PresetBox.ItemsSource.OfType<MetadataPreset>().FirstOrDefault(p => p.Name == preset.Name);
             Status.Text = "Set of changes saved on this computer. No photos were changed.";
         }
         catch (Exception ex) { Status.Text = ex.Message; }

@@ -11,7 +11,7 @@ using RenameAndReorder.Core;
 namespace RenameAndReorder;
 public sealed class MetadataImportWindow : Window
 {
-	private const long MaxReportBytes = 16L * 1024 * 1024;
+	private const long MaxReportBytes = MetadataReports.MaximumImportBytes;
 	private readonly LibrarySession session;
 	private readonly IReadOnlyList<PhotoAsset> targets;
 	private readonly ListBox fields = new()
@@ -82,9 +82,9 @@ public sealed class MetadataImportWindow : Window
 		fields.ItemTemplate = new DataTemplate { VisualTree = template };
 		if (targets.Count > 0)
 		{
-			var preview = new ImagePreview { Photo = targets[0], Height = 110, Margin = new Thickness(12, 0, 0, 0) };
-			Grid.SetColumn(preview, 1);
-			choices.Children.Add(preview);
+			var image = new ImagePreview { Photo = targets[0], Height = 110, Margin = new Thickness(12, 0, 0, 0) };
+			Grid.SetColumn(image, 1);
+			choices.Children.Add(image);
 		}
 		stack.Children.Add(choices);
 		fields.SelectionChanged += (_, _) => UpdateReview();

@@ -51,7 +51,7 @@ public partial class MetadataView : UserControl
     private void ApplyFilters()
     {
         if (!ready) return;
-        var selected = session.Assets.Where(p =>
+        var matches = session.Assets.Where(p =>
             (MakeFilter.SelectedIndex <= 0 || p.Make == (string)MakeFilter.SelectedItem!) &&
             (ModelFilter.SelectedIndex <= 0 || p.Model == (string)ModelFilter.SelectedItem!) &&
             (LensFilter.SelectedIndex <= 0 || p.Lens == (string)LensFilter.SelectedItem!) &&
@@ -59,9 +59,9 @@ public partial class MetadataView : UserControl
             filters.All(f => f.Matches(p))).ToList();
 
         PhotoGrid.SelectedItems.Clear();
-        PhotoGrid.ItemsSource = selected;
-        MatchCount.Text = $"{selected.Count:N0} matching photos";
-        EmptyPanel.Visibility = selected.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+        PhotoGrid.ItemsSource = matches;
+        MatchCount.Text = $"{matches.Count:N0} matching photos";
+        EmptyPanel.Visibility = matches.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         EmptyText.Text = session.Assets.Count == 0
             ? "Open a folder to see your photos and their saved details."
             : "No photos match these filters. Try clearing a filter.";
@@ -69,11 +69,11 @@ public partial class MetadataView : UserControl
             + (LensFilter.SelectedIndex > 0 ? 1 : 0);
         int activeFilters = quickCount + filters.Count + (NameFilter.Text.Length > 0 ? 1 : 0);
         ActiveFiltersText.Text = activeFilters == 0 ? "Find photos by filename"
-            : $"{activeFilters} active {(activeFilters == 1 ? "filter" : "filters")} · {selected.Count:N0} of {session.Assets.Count:N0} photos shown";
+            : $"{activeFilters} active {(activeFilters == 1 ? "filter" : "filters")} · {matches.Count:N0} of {session.Assets.Count:N0} photos shown";
         CameraFilters.Header = quickCount == 0 ? "Filter by camera or lens" : $"Filter by camera or lens · {quickCount} active";
         ExtraFilters.Header = filters.Count == 0 ? "More ways to filter" : $"More ways to filter · {filters.Count} active";
 
-        if (selected.Count > 0) PhotoGrid.SelectedIndex = 0;
+        if (matches.Count > 0) PhotoGrid.SelectedIndex = 0;
         else UpdateSelection();
     }
 

@@ -94,7 +94,7 @@ public sealed class SidecarWindow : Window
         session.SetBusy(false, status.Text);
     }
 
-    private void Show(IReadOnlyList<string> outputs, IReadOnlyList<string> notes)
+    private void ShowResults(IReadOnlyList<string> outputs, IReadOnlyList<string> notes)
         => results.Text = (string.Join("\n", outputs) + (notes.Count > 0 ? "\n\nNotes:\n" + string.Join("\n", notes) : "")).TrimStart();
 
     private async void ExportClick(object sender, RoutedEventArgs e)
@@ -108,7 +108,7 @@ public sealed class SidecarWindow : Window
             {
                 var progress = new Progress<string>(session.Report);
                 var result = await Task.Run(() => session.Tool.ExportSidecarsAsync(plans, progress));
-                Show(result.Outputs, result.Notes);
+                ShowResults(result.Outputs, result.Notes);
                 status.Text = $"Saved {result.Outputs.Count:N0} photo-info files. Your photos were not changed.";
             }
             finally { Finish(); }
@@ -130,7 +130,7 @@ public sealed class SidecarWindow : Window
                 var progress = new Progress<string>(session.Report);
                 // A null folder looks for the files beside each photo.
                 plan = await Task.Run(() => session.Tool.PlanSidecarImportAsync(targets, directory!, missingOnly, progress));
-                Show([], plan.Notes);
+                ShowResults([], plan.Notes);
                 status.Text = plan.Files.Count == 0
                     ? "No details to bring in. See the notes for each photo."
                     : $"Found details for {plan.Files.Count:N0} photos. Review them before saving.";
