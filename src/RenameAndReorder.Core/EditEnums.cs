@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace RenameAndReorder.Core;
 
 public enum NumberStyle { Suffix, Prefix, Parentheses, SequenceOnly, Custom }

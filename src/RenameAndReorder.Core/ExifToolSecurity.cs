@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace RenameAndReorder.Core;
 
 /// <summary>Keeps in-process Brotli decoding out of the desktop photo-reader engine.</summary>

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace RenameAndReorder.Core;
 
 public sealed record MetadataComparisonRow(string Key, string Group, string Left, string Right, string LeftType, string RightType, bool Different);

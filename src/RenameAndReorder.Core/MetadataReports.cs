@@ -1,8 +1,6 @@
 namespace RenameAndReorder.Core;
 
 using System.Globalization;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 

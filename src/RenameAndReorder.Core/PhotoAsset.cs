@@ -1,12 +1,6 @@
-using System.ComponentModel;
 using System.Globalization;
-using System.Net.Security;
-using System.Runtime.Versioning;
-using System.Security.Authentication;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using MetadataExtractor;
 
 namespace RenameAndReorder.Core;
 

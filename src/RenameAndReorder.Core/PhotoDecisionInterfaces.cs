@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace RenameAndReorder.Core;
 
 public enum SmartSyncAlignmentMode { Careful, Rough }

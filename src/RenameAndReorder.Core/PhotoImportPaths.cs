@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace RenameAndReorder.Core;
 
 public static class PhotoImportPaths

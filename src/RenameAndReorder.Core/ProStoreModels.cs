@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace RenameAndReorder.Core;
 
 public sealed record ProStoreOffer(string StoreId,string Title,string FormattedPrice,string CurrencyCode);

@@ -1,7 +1,3 @@
-using System.Text.Json;
-using MetadataExtractor;
-using MetadataExtractor.Formats.Exif;
-
 namespace RenameAndReorder.Core;
 
 public sealed record RenameOptions

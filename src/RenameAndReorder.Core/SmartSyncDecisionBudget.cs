@@ -1,5 +1,3 @@
-using System.Linq;
-
 namespace RenameAndReorder.Core;
 
 public static class SmartSyncDecisionBudget

@@ -1,9 +1,3 @@
-using System.Buffers;
-using System.Diagnostics.CodeAnalysis;
-using System.Security.Cryptography;
-using MetadataExtractor;
-using GeoDirectory = MetadataExtractor.Directory;
-
 namespace RenameAndReorder.Core;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace RenameAndReorder.Core;
 
 public enum SmartSyncStatus { Reference, Estimated, Suggestion, Disconnected, Ambiguous, NeedsMoreEvidence }

@@ -1,13 +1,11 @@
 using System.IO;
 using System.IO.Pipes;
-using System.Linq;
 using System.Security.Principal;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Microsoft.ML.OnnxRuntime;
 
 namespace RenameAndReorder;
 

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Data;
-using System.Windows.Input;
 using RenameAndReorder.Core;
 
 namespace RenameAndReorder;

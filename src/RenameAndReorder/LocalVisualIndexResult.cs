@@ -1,9 +1,3 @@
-using System.Collections.Generic;
-using System.Threading.Channels;
-using System.IO.Pipes;
-using System.Text.Json;
-using RenameAndReorder.Core;
-
 namespace RenameAndReorder;
 
 public sealed record LocalVisualProgress(int Completed, int Total, string Message);

@@ -1,7 +1,3 @@
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using Microsoft.ML.OnnxRuntime;
-using Microsoft.ML.OnnxRuntime.Tensors;
 using RenameAndReorder.Core;
 
 namespace RenameAndReorder;

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using Core = RenameAndReorder.Core;
 using WpfDispatcher = System.Windows.Threading.Dispatcher;
 
 namespace RenameAndReorder;

@@ -1,4 +1,4 @@
-using System.Collections.Concurrent;using System.ComponentModel;using System.Diagnostics;using System.IO;using System.IO.Pipes;using System.Runtime.InteropServices;using System.Security.Principal;namespace RenameAndReorder;
+using System.ComponentModel;using System.IO;using System.Runtime.InteropServices;namespace RenameAndReorder;
 public static class ShellIntegration{public const string ClassId="{7FA92843-925C-40C6-9533-7F5B05D8C1BC}";private const string Verb="ExifExpert";private const string UninstallKey="Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ExifExpert";private const string DisplayName="Photo Time Fixer";
 [DllImport("shell32.dll")]private static extern void SHChangeNotify(uint eventId,uint flags,nint item1,nint item2);
 [DllImport("kernel32.dll",CharSet=CharSet.Unicode)]private static extern int GetCurrentPackageFullName(ref uint packageFullNameLength,nint packageFullName);
