@@ -396,8 +396,8 @@ public sealed class MetadataTransactions
                 string old = before.Get(key), now = after.Get(key);
                 if (old == now)
                 {
-                    old = before.Values.TryGetValue(key, out var raw) ? raw.GetRawText() : "(missing)";
-                    now = after.Values.TryGetValue(key, out var raw2) ? raw2.GetRawText() : "(missing)";
+                    old = before.Values.TryGetValue(key, out var rawBefore) ? rawBefore.GetRawText() : "(missing)";
+                    now = after.Values.TryGetValue(key, out var rawAfter) ? rawAfter.GetRawText() : "(missing)";
                 }
                 return new MetadataChange(path, key, old, now);
             })
