@@ -201,19 +201,18 @@ public sealed class LocalVisualIndexer : IDisposable
         cancellation.ThrowIfCancellationRequested();
         if (preferGpu)
         {
-            string? profilePath = null;
+            string profilePrefix = Path.Combine(Path.GetTempPath(), "ExifExpert-vision-" + Guid.NewGuid().ToString("N"));
             try
             {
                 var adapter = LocalVisionHardware.BestAdapter();
                 using var options = LocalVisualPairSearch.Options();
                 options.AppendExecutionProvider_DML(adapter.Index);
-                options.ProfileOutputPathPrefix = Path.Combine(Path.GetTempPath(),
-                    "ExifExpert-vision-" + Guid.NewGuid().ToString("N"));
+                options.ProfileOutputPathPrefix = profilePrefix;
                 options.EnableProfiling = true;
                 session = new InferenceSession(modelPath, options);
                 ReadNames();
                 _ = Run(new float[3 * Side * Side], cancellation);
-                profilePath = session.EndProfiling();
+                string profilePath = session.EndProfiling();
                 using var profile = JsonDocument.Parse(File.ReadAllText(profilePath));
                 gpuVerified = profile.RootElement.EnumerateArray().Any(e =>
                     e.TryGetProperty("args", out var args)
@@ -242,7 +241,8 @@ public sealed class LocalVisualIndexer : IDisposable
             }
             finally
             {
-                if (profilePath is not null)
+                // The session writes its trace from creation on, and again when disposed before profiling ended.
+                foreach (var profilePath in Directory.GetFiles(Path.GetTempPath(), Path.GetFileName(profilePrefix) + "*"))
                 {
                     try { File.Delete(profilePath); } catch (IOException) { } catch (UnauthorizedAccessException) { }
                 }

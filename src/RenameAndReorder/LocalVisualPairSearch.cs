@@ -174,18 +174,17 @@ public sealed class LocalVisualPairSearch : IDisposable
         cancellation.ThrowIfCancellationRequested();
         if (preferGpu)
         {
-            string? profilePath = null;
+            string profilePrefix = Path.Combine(Path.GetTempPath(), "ExifExpert-pair-search-" + Guid.NewGuid().ToString("N"));
             try
             {
                 var adapter = LocalVisionHardware.BestAdapter();
                 using var options = Options();
                 options.AppendExecutionProvider_DML(adapter.Index);
-                options.ProfileOutputPathPrefix = Path.Combine(Path.GetTempPath(),
-                    "ExifExpert-pair-search-" + Guid.NewGuid().ToString("N"));
+                options.ProfileOutputPathPrefix = profilePrefix;
                 options.EnableProfiling = true;
                 session = new InferenceSession(Model, options);
                 _ = Run(new float[Rows * Dimensions], new float[Dimensions * Columns], cancellation);
-                profilePath = session.EndProfiling();
+                string profilePath = session.EndProfiling();
                 using var profile = JsonDocument.Parse(File.ReadAllText(profilePath));
                 gpuVerified = profile.RootElement.EnumerateArray().Any(e =>
                     e.TryGetProperty("args", out var args)
@@ -214,7 +213,8 @@ public sealed class LocalVisualPairSearch : IDisposable
             }
             finally
             {
-                if (profilePath is not null)
+                // The session writes its trace from creation on, and again when disposed before profiling ended.
+                foreach (var profilePath in Directory.GetFiles(Path.GetTempPath(), Path.GetFileName(profilePrefix) + "*"))
                 {
                     try { File.Delete(profilePath); } catch (IOException) { } catch (UnauthorizedAccessException) { }
                 }
